@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+namespace Helm3 {
+  class CHTTPError {
+    public int DomainId { get; private set; }
+    public string ErrorCode { get; private set; }
+    public string HandlerURL { get; private set; }
+    public DateTime? LastModified { get; private set; }
+
+    public static IList<CHTTPError> SearchByDomain(int domainId) {
+      // Here the domain id comes first and the second filter is left unset, which is the reverse
+      // of the other domain searches.
+      var parameters = new object[] { domainId, -777745684 };
+      return Utils.LoadObjects("HELM.CHTTPError", "SearchEx", parameters,
+                    rs => new CHTTPError {
+                    	DomainId = (int) Utils.GetNonNullRsField(rs, "DomainId"),
+                    	ErrorCode = (string) Utils.GetRsField(rs, "HTTPErrorCode"),
+                    	HandlerURL = (string) Utils.GetRsField(rs, "HandlerURL"),
+                    	LastModified = (DateTime?) Utils.GetRsField(rs, "LastModified")
+                    		});
+    }
+  }
+}
