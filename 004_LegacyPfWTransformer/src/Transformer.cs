@@ -5,6 +5,7 @@ using System.Xml;
 using System.Xml.Xsl;
 using System.Text.RegularExpressions;
 using ForeignMigratorCore;
+using Logger = ForeignMigratorCore.Logger;
 
 namespace LegacyPfWTransformer
 {
