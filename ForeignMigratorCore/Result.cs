@@ -50,7 +50,7 @@ namespace ForeignMigratorCore
 			}
 		}
 
-		/// <summary>Writes an execution-result document: status, exit code and the error messages.</summary>
+		/// <summary>Writes an execution-result document: status, exit code (when known, not negative) and the error messages.</summary>
 		internal static void Write(TextWriter w, int code, IEnumerable<string> messages)
 		{
 			XmlWriterSettings settings = new XmlWriterSettings();
@@ -58,8 +58,9 @@ namespace ForeignMigratorCore
 			using (XmlWriter xw = XmlWriter.Create(w, settings))
 			{
 				xw.WriteStartElement("execution-result");
-				xw.WriteAttributeString("status", code == 0 ? "success" : "error");
-				xw.WriteAttributeString("code", code.ToString());
+				xw.WriteAttributeString("status", code == 0 && !messages.GetEnumerator().MoveNext() ? "success" : "error");
+				if (code >= 0)
+					xw.WriteAttributeString("code", code.ToString());
 				foreach (string message in messages)
 				{
 					xw.WriteStartElement("message");
@@ -80,7 +81,7 @@ namespace ForeignMigratorCore
 		{
 			try
 			{
-				Result.Write(w, 1, new string[] { ex.Message });
+				Result.Write(w, -1, new string[] { ex.Message });
 				w.Flush();
 			}
 			catch (Exception writeError)

@@ -173,7 +173,7 @@ namespace ForeignMigratorCore
         {
             // The client channel is named after the server port name, while the server URI is
             // built from the ChannelName in the proxy.
-            s_chanel = new IpcClientChannel(string.Format(c_ipcChannelPortTemplate, channelId), null); 
+            s_chanel = new IpcClientChannel(string.Format(c_ipcChannelPortTemplate, channelId), new BinaryClientFormatterSinkProvider()); 
             ChannelServices.RegisterChannel(s_chanel, false);
         }
 
