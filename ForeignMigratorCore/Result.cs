@@ -50,8 +50,8 @@ namespace ForeignMigratorCore
 			}
 		}
 
-		/// <summary>Writes an execution-result document: status, exit code (when known, not negative) and the error messages.</summary>
-		internal static void Write(TextWriter w, int code, IEnumerable<string> messages)
+		/// <summary>Writes an execution-result document: status, exit code (when known) and the error messages.</summary>
+		internal static void Write(TextWriter w, int? code, IEnumerable<string> messages)
 		{
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Indent = true;
@@ -59,7 +59,7 @@ namespace ForeignMigratorCore
 			{
 				xw.WriteStartElement("execution-result");
 				xw.WriteAttributeString("status", code == 0 && !messages.GetEnumerator().MoveNext() ? "success" : "error");
-				if (code >= 0)
+				if (code != null)
 					xw.WriteAttributeString("code", code.ToString());
 				foreach (string message in messages)
 				{
@@ -81,7 +81,7 @@ namespace ForeignMigratorCore
 		{
 			try
 			{
-				Result.Write(w, -1, new string[] { ex.Message });
+				Result.Write(w, null, new string[] { ex.Message });
 				w.Flush();
 			}
 			catch (Exception writeError)

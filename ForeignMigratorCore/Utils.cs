@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -31,6 +32,32 @@ namespace ForeignMigratorCore
 			}
 			lock (output) stdout = output.ToString();
 			lock (errors) stderr = errors.ToString();
+		}
+
+		/// <summary>
+		/// The running processes of a program. Under Mono another process of a managed program is
+		/// named after the runtime, so there the program is also read from each process's command line.
+		/// </summary>
+		public static Process[] GetProcessesByName(string name)
+		{
+			List<Process> found = new List<Process>(Process.GetProcessesByName(name));
+			if (Type.GetType("Mono.Runtime") == null || !Directory.Exists("/proc"))
+				return found.ToArray();
+			foreach (Process process in Process.GetProcesses())
+			{
+				try
+				{
+					string program = Array.Find(File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0'),
+						arg => arg.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
+					if (program != null && string.Equals(Path.GetFileNameWithoutExtension(program), name, StringComparison.OrdinalIgnoreCase)
+						&& !found.Exists(p => p.Id == process.Id))
+						found.Add(process);
+				}
+				catch (IOException)
+				{
+				}
+			}
+			return found.ToArray();
 		}
 	}
 

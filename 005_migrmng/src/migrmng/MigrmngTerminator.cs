@@ -15,7 +15,7 @@ namespace migrmng
 			try
 			{
 				Process currProcess = Process.GetCurrentProcess();
-				Process[] processes = Process.GetProcessesByName(currProcess.ProcessName);
+				Process[] processes = ForeignMigratorCore.ProcessHelper.GetProcessesByName(currProcess.ProcessName);
 				foreach (Process p in processes)
 				{
 					// Skips the current process, which shares the same process name.
