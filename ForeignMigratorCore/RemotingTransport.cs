@@ -86,6 +86,22 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 				addHeaders(requestHeaders);
 				m_next.ProcessMessage(msg, requestHeaders, requestStream, out responseHeaders, out responseStream);
 				checkReply(responseHeaders);
+				responseStream = detach(responseStream);
+			}
+
+			/// <summary>
+			/// The reply is copied and the transport's stream closed at once: the formatter never closes it, and
+			/// under Mono an open HTTP reply keeps its connection, so the third call waited for a free one.
+			/// </summary>
+			static Stream detach(Stream stream)
+			{
+				if (stream == null)
+					return null;
+				MemoryStream copy = new MemoryStream();
+				using (stream)
+					stream.CopyTo(copy);
+				copy.Position = 0;
+				return copy;
 			}
 
 			public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg, ITransportHeaders headers, Stream stream)

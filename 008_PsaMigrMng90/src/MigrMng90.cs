@@ -120,9 +120,10 @@ namespace PsaMigrMng90
 
 		IAgent selectAgent()
 		{
+			IScout connected = scout();
 			if (state.PlatformID == null)
 				throw new MigratorException(PMMLocalization.GetString("ERR_PLATFORM_NOT_SELECTED"));
-			IAgent agent = scout().SelectAgent(state.PlatformID);
+			IAgent agent = connected.SelectAgent(state.PlatformID);
 			agent.Initialize(state.Parameters);
 			return agent;
 		}
@@ -187,12 +188,12 @@ namespace PsaMigrMng90
 
 		public void SelectPlatform(string platformID, MigrationParameters migrParams)
 		{
-			if (platformID == null || MigratorPlatformsManager.GetPlatformByID(platformID) == null)
-				throw new MigratorException(PMMLocalization.GetString(PMMLocalization.ERR_CANNOT_PREPARE_PLATFORMMIGRATION, platformID));
-			if (!scout().PlatformDetected(platformID))
+			if (platformID == null || !scout().PlatformDetected(platformID))
 				throw new MigratorException(PMMLocalization.GetString("ERR_PLATFORM_NOT_DETECTED", platformID));
 			if (scout().PlatfromDeprecated(platformID))
 				throw new DeprecatedPlatformException(PMMLocalization.GetString("ERR_PLATFORM_DEPRECATED", platformID));
+			if (MigratorPlatformsManager.GetPlatformByID(platformID) == null)
+				throw new MigratorException(PMMLocalization.GetString(PMMLocalization.ERR_CANNOT_PREPARE_PLATFORMMIGRATION, platformID));
 
 			foreach (KeyValuePair<string, string> parameter in state.Parameters.Parameters)
 				if (!migrParams.Parameters.ContainsKey(parameter.Key))

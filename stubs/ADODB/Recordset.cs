@@ -7,40 +7,37 @@ namespace ADODB
 {
 	public class Recordset
 	{
-		readonly DataTable m_table;
-		int m_pos;
+		const string NoRecord = "Either BOF or EOF is True, or the current record has been deleted.";
+		readonly DataTable m_rows;
+		int m_position;
 
 		public Recordset(DataTable rows)
 		{
-			m_table = rows;
+			m_rows = rows;
 			Fields = new Fields(this);
 		}
 
 		public Fields Fields { get; }
-		public bool EOF => m_table == null || m_pos >= m_table.Rows.Count;
-		public bool BOF => m_table == null || m_table.Rows.Count == 0 || m_pos < 0;
-		public int RecordCount => m_table == null ? 0 : m_table.Rows.Count;
+		public bool EOF => m_position >= m_rows.Rows.Count;
 
 		public void MoveNext()
 		{
 			if (EOF)
-				throw new InvalidOperationException("Either BOF or EOF is True, or the current record has been deleted.");
-			m_pos++;
+				throw new InvalidOperationException(NoRecord);
+			m_position++;
 		}
-
-		public void MoveFirst() { m_pos = 0; }
 
 		public void Close() { }
 
-		internal DataTable Table => m_table;
+		internal DataColumn Column(object name) => m_rows.Columns[(string) name];
 
 		internal DataRow Current
 		{
 			get
 			{
 				if (EOF)
-					throw new InvalidOperationException("Either BOF or EOF is True, or the current record has been deleted.");
-				return m_table.Rows[m_pos];
+					throw new InvalidOperationException(NoRecord);
+				return m_rows.Rows[m_position];
 			}
 		}
 	}
@@ -51,17 +48,15 @@ namespace ADODB
 
 		internal Fields(Recordset rs) { m_rs = rs; }
 
-		public int Count => m_rs.Table == null ? 0 : m_rs.Table.Columns.Count;
-
-		/// <summary>A field by name or by ordinal; an unknown name throws as ADO does.</summary>
+		/// <summary>A field by name; an unknown name throws, as in ADO.</summary>
 		public Field this[object index]
 		{
 			get
 			{
-				DataColumn c = index is string name ? m_rs.Table?.Columns[name] : m_rs.Table?.Columns[Convert.ToInt32(index)];
-				if (c == null)
+				DataColumn column = m_rs.Column(index);
+				if (column == null)
 					throw new IndexOutOfRangeException("Item cannot be found in the collection corresponding to the requested name or ordinal: " + index);
-				return new Field(m_rs, c);
+				return new Field(m_rs, column);
 			}
 		}
 	}
@@ -73,7 +68,6 @@ namespace ADODB
 
 		internal Field(Recordset rs, DataColumn column) { m_rs = rs; m_column = column; }
 
-		public string Name => m_column.ColumnName;
 		public object Value => m_rs.Current[m_column];
 	}
 }

@@ -6,6 +6,7 @@ using psacontentfile;
 using psadumpschema;
 using Helm3;
 using ForeignMigratorCore;
+using HelmMigrator.Helm3Dumpers;
 
 namespace HelmMigrator
 {

@@ -4,6 +4,7 @@ using System.Xml;
 using ForeignMigratorCore;
 using psadumpschema;
 using psadumpagent;
+using Types = psadumpschema.Types;
 using System.Management;
 using Microsoft.Win32;
 using HelmMigrator;

@@ -1,6 +1,7 @@
 using Helm3;
 using psadumpschema;
 using ForeignMigratorCore;
+using HelmMigrator.Helm3Dumpers;
 
 namespace HelmMigrator
 {

@@ -13,7 +13,7 @@ using Microsoft.SqlServer.Management.Common;
 namespace psadumpagent {
     sealed class MsSqlScriptGenerator : MsSqlScriptEngine, IDisposable {
 
-        public MsSqlScriptGenerator(System.Data.SqlClient.SqlConnection con, HelmMigrator.Helm3Dumpers.SiteContext context) {
+        public MsSqlScriptGenerator(Microsoft.Data.SqlClient.SqlConnection con, HelmMigrator.Helm3Dumpers.SiteContext context) {
             m_context = context;
             m_connection = con;
             m_smoConnection = new ServerConnection(con);
@@ -244,7 +244,7 @@ namespace psadumpagent {
             writer.WriteLine();
         }
 
-        private static List<T> smoCollectionToList<T>(SmoCollectionBase collection) where T : class {
+        private static List<T> smoCollectionToList<T>(ICollection collection) where T : class {
             List<T> list = new List<T>(collection.Count);
             foreach (SqlSmoObject obj in collection) {
                 if (obj is T) {
@@ -277,7 +277,7 @@ namespace psadumpagent {
         public void Dispose() {
             Dispose(true);
         }
-        private System.Data.SqlClient.SqlConnection m_connection;
+        private Microsoft.Data.SqlClient.SqlConnection m_connection;
         private ServerConnection m_smoConnection;
         HelmMigrator.Helm3Dumpers.SiteContext m_context;
     }

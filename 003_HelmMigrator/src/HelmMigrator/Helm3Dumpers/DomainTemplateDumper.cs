@@ -5,7 +5,6 @@ using psadumpschema;
 using psadumpschema.Types;
 
 using HelmMigrator.Compatibility;
-using Helm3 = Helm.Admin.Migration.V35DataBase;
 
 namespace HelmMigrator.Helm3Dumpers
 {

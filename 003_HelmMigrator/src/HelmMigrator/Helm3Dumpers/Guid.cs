@@ -4,13 +4,6 @@ using System.Text;
 
 namespace HelmMigrator.Helm3Dumpers
 {
-  class Guid
-  {
-    static void NewGuid()
-    {
-    }
-  }
-
   class ObjectGuid
   {
     /// <summary>

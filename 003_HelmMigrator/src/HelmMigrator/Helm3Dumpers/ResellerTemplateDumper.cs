@@ -4,6 +4,7 @@ using Helm3;
 using psadumpschema;
 using psadumpschema.Types;
 using HelmMigrator.Compatibility;
+using LimitName = Helm3.LimitName;
 
 namespace HelmMigrator.Helm3Dumpers
 {

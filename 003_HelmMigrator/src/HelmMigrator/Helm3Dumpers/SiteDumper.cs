@@ -602,7 +602,7 @@ namespace HelmMigrator.Helm3Dumpers
 				{
 					case Helm3.ODBCDSNType.MSAccess:
 					case Helm3.ODBCDSNType.MSExcel:
-						string vhostRoot = Path.Combine(Const.PleskVhostsRoot, context.SubscriptionContext.MainDomainName);
+						string vhostRoot = Path.Combine(Const.ZalnotorVhostsRoot, context.SubscriptionContext.MainDomainName);
 						// File-based DSNs are looked up under the "db" folder, then mapped like
 						// any other site path and made absolute under the target vhost root.
 						string relativePath = MapRelativePath(context, Path.Combine("db", Utils.TrimSlashes(helmDsn.FileLocation)));

@@ -7,6 +7,7 @@ using psadumpschema;
 using psadumpagent;
 using psacontentfile;
 using Helm3;
+using Types = psadumpschema.Types;
 
 namespace HelmMigrator.Helm3Dumpers
 {

@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+namespace Helm3 {
+  class CSubDomain {
+    public string Name { get; private set; }
+
+    /// <summary>
+    /// Arguments by position: sub-domain id, domain id.
+    /// </summary>
+    public static IList<CSubDomain> SearchByDomain(int domainId) {
+      return Utils.LoadObjects("HELM.CSubDomain", "SearchEx", new object[] {-777745684, domainId}, rs => new CSubDomain {
+        Name = (string) Utils.GetNonNullRsField(rs, "SubDomainName")
+      });
+    }
+  }
+}

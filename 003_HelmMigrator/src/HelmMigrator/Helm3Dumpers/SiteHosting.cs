@@ -1,0 +1,9 @@
+namespace HelmMigrator.Helm3Dumpers
+{
+    /// <summary>
+    /// How a site is hosted: forwarding to a URL or physical hosting.
+    /// </summary>
+    abstract class SiteHosting
+    {
+    }
+}
