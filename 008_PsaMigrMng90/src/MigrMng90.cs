@@ -331,7 +331,8 @@ namespace PsaMigrMng90
 			{
 				string dumpFile = Path.Combine(desc.m_LocalNativeDumpDirectory, desc.m_LocalNativeDumpFileName);
 				fs.DownloadFile(desc.m_LocalNativeDumpFileName, dumpFile, true, c_downloadTimeout);
-				foreach (string file in contentFiles(dumpFile))
+				// A legacy dump is one archive; an XML dump names its content files.
+				foreach (string file in Path.GetExtension(dumpFile) == ".xml" ? contentFiles(dumpFile) : new string[0])
 				{
 					string local = Path.Combine(desc.m_LocalNativeDumpDirectory, file);
 					Directory.CreateDirectory(Path.GetDirectoryName(local));
@@ -350,15 +351,30 @@ namespace PsaMigrMng90
 			Logger.Info(string.Format("Dump is ready: {0}", Path.Combine(desc.m_LocalTransformedDumpDirectory, desc.m_LocalTransformedDumpFileName)));
 		}
 
-		/// <summary>The content files a dump XML names, relative to the dump folder.</summary>
+		/// <summary>
+		/// The content files a dump XML names (content-file elements, each relative to the folder
+		/// its nearest owner with a path attribute was registered at), relative to the dump folder.
+		/// </summary>
 		static IEnumerable<string> contentFiles(string dumpFile)
 		{
 			XmlDocument doc = new XmlDocument();
 			doc.Load(dumpFile);
 			List<string> files = new List<string>();
-			foreach (XmlNode node in doc.SelectNodes("//content-file/@path"))
-				if (!files.Contains(node.Value))
-					files.Add(node.Value);
+			foreach (XmlElement file in doc.SelectNodes("//content-file"))
+			{
+				XmlElement owner = (XmlElement)file.SelectSingleNode("ancestor::*[@path][1]");
+				List<string> parts = new List<string>();
+				foreach (string part in ((owner == null ? "" : owner.GetAttribute("path")) + "/" + file.InnerText).Split('/', '\\'))
+				{
+					if (part == "..")
+						parts.RemoveAt(parts.Count - 1);
+					else if (part.Length != 0 && part != ".")
+						parts.Add(part);
+				}
+				string path = string.Join("/", parts.ToArray());
+				if (!files.Contains(path))
+					files.Add(path);
+			}
 			return files;
 		}
 

@@ -36,11 +36,6 @@ namespace psadumpagent
 	public abstract class CommonEnv
 	{
 		protected DumpParams m_params;
-
-		internal DumpParams Params
-		{
-			get { return m_params; }
-		}
 	}
 
 	/// <summary>
