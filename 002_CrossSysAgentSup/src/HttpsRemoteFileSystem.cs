@@ -128,7 +128,10 @@ namespace CrossSysAgentSup
 
                     if (m_downloadException != null)
                     {
-                        throw new WebException(String.Format("Unable to download file from {0}", src), m_downloadException);
+                        // Keeps the status and response of the failure, which the 404 rule below reads.
+                        WebException failure = m_downloadException as WebException;
+                        throw new WebException(String.Format("Unable to download file from {0}", src), m_downloadException,
+                            failure == null ? WebExceptionStatus.UnknownError : failure.Status, failure == null ? null : failure.Response);
                     }
 
                     Logger.Debug(String.Format(

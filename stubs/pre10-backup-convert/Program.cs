@@ -2,7 +2,7 @@
 // as NorneBex runs it: --convert -source "<dump xml>" -destination "<folder>".
 // It loads the dump, stamps the destination's dump version on the root element and writes
 // <destination>/<source file name>; exit 0. A missing argument, a missing or unreadable
-// source: a message on stderr and exit 1.
+// source, or one that is not a migration dump: a message on stderr and exit 1.
 using System;
 using System.IO;
 using System.Xml;
@@ -36,6 +36,8 @@ namespace Pre10BackupConvert
 			{
 				XmlDocument dump = new XmlDocument();
 				dump.Load(source);
+				if (dump.DocumentElement.Name != "migration-dump")
+					throw new InvalidDataException("the file is not a migration dump");
 				dump.DocumentElement.SetAttribute("dump-version", c_targetDumpVersion);
 				Directory.CreateDirectory(destination);
 				string result = Path.Combine(destination, Path.GetFileName(source));
