@@ -55,6 +55,14 @@ namespace MigrmngTests
 			Assert.Contains("\"relative/path\"", run.Stdout);
 		}
 
+		/// <summary>The agent service's tests run in a collection of their own: here nothing listens on its port.</summary>
+		[Fact]
+		public void DeployScoutWithoutAgentService()
+		{
+			Run run = Install.Exec("migrmng.exe", "--deploy-scout", "--host=127.0.0.1", "--login=admin", "--password=secret", "--session-path=" + Path.Combine(m_dir, "s"));
+			Assert.Equal((int)MigratorExitCodes.WinAgentIsNotRunning, run.ExitCode);
+		}
+
 		[Theory]
 		[InlineData("good", "good")]
 		[InlineData("a:b", "Main")]
