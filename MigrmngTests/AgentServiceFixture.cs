@@ -81,6 +81,42 @@ namespace MigrmngTests
 		}
 	}
 
+	/// <summary>A test of migrmng against the agent service: a session folder of its own, each command a run.</summary>
+	public abstract class AgentServiceSession
+	{
+		protected const string Helm3 = "{E2F787BC-6863-4496-9A59-9E4D68A7FEA3}";
+
+		protected readonly AgentServiceFixture m_service;
+		protected readonly string m_dir = Install.NewTempDir();
+		protected readonly string m_session;
+
+		protected AgentServiceSession(AgentServiceFixture service)
+		{
+			m_service = service;
+			m_session = Path.Combine(m_dir, "session");
+		}
+
+		protected Run migrmng(params string[] args)
+		{
+			string[] all = new string[args.Length + 2];
+			args.CopyTo(all, 0);
+			all[args.Length] = "--session-path=" + m_session;
+			all[args.Length + 1] = "--logs-directory=" + m_dir;
+			return Install.Exec("migrmng.exe", all);
+		}
+
+		protected Run deploy(string password)
+		{
+			return migrmng("--deploy-scout", "--host=127.0.0.1", "--login=" + m_service.Login, "--password=" + password);
+		}
+
+		protected void selectHelm3()
+		{
+			Assert.Equal(0, deploy(m_service.Password).ExitCode);
+			Assert.Equal(0, migrmng("--select-platform", "--platform=" + Helm3).ExitCode);
+		}
+	}
+
 	[CollectionDefinition(AgentServiceCollection.Name)]
 	public class AgentServiceCollection : ICollectionFixture<AgentServiceFixture>
 	{

@@ -13,36 +13,16 @@ namespace MigrmngTests
 {
 	/// <summary>--backup, --download and --get-download-speed against the agent service stand-in.</summary>
 	[Collection(AgentServiceCollection.Name)]
-	public class DownloadTests
+	public class DownloadTests : AgentServiceSession
 	{
-		readonly AgentServiceFixture m_service;
-		readonly string m_dir = Install.NewTempDir();
-		readonly string m_session;
-
-		public DownloadTests(AgentServiceFixture service)
+		public DownloadTests(AgentServiceFixture service) : base(service)
 		{
-			m_service = service;
-			m_session = Path.Combine(m_dir, "session");
-		}
-
-		Run migrmng(params string[] args)
-		{
-			string[] all = new string[args.Length + 1];
-			args.CopyTo(all, 0);
-			all[args.Length] = "--session-path=" + m_session;
-			return Install.Exec("migrmng.exe", all);
 		}
 
 		void ok(params string[] args)
 		{
 			Run run = migrmng(args);
 			Assert.True(run.ExitCode == 0, run.Stdout + run.Stderr);
-		}
-
-		void selectHelm3()
-		{
-			ok("--deploy-scout", "--host=127.0.0.1", "--login=" + m_service.Login, "--password=" + m_service.Password);
-			ok("--select-platform", "--platform={E2F787BC-6863-4496-9A59-9E4D68A7FEA3}");
 		}
 
 		/// <summary>The dump's description as the manager keeps it.</summary>
@@ -84,9 +64,13 @@ namespace MigrmngTests
 		public void DownloadAfterBackupWithoutDownloadCanPreserveTheRemoteDump()
 		{
 			selectHelm3();
+			ok("--selectclient=cust-three");
 			ok("--backup", "--nodownload");
 			string remote = keptDump().m_RemoteNativeDumpDirectory;
-			Assert.True(File.Exists(Path.Combine(remote, "dump.xml")));
+			XmlDocument dump = new XmlDocument();
+			dump.Load(Path.Combine(remote, "dump.xml"));
+			Assert.Equal("cust-three", ((XmlElement)dump.SelectSingleNode("//client")).GetAttribute("login"));
+			Assert.Equal(1, dump.SelectNodes("//client").Count);
 			Assert.False(File.Exists(localDump));
 
 			ok("--download", "--preserve-dump");

@@ -343,47 +343,4 @@ namespace MigrmngTests
 				: "//domain[@name='beta-one.example']/limits-and-permissions/limit[@name='" + limit + "']"));
 		}
 	}
-
-	/// <summary>The Helm 3 dump made on the source side, through the agent service stand-in.</summary>
-	[Collection(AgentServiceCollection.Name)]
-	public class AgentServiceHelmDumpTests : IDisposable
-	{
-		readonly AgentServiceFixture m_service;
-		readonly string m_dir = Install.NewTempDir();
-
-		public AgentServiceHelmDumpTests(AgentServiceFixture service)
-		{
-			m_service = service;
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(m_dir, true);
-		}
-
-		Run migrmng(params string[] args)
-		{
-			return Install.Exec("migrmng.exe", args.Concat(new[] { "--session-path=" + Path.Combine(m_dir, "session"), "--logs-directory=" + m_dir }).ToArray());
-		}
-
-		[Fact]
-		public void BackupNoDownload_PreparesTheDumpOnTheSource()
-		{
-			string storage = Path.Combine(Install.Dir, m_service.Setting("DumpStorage"));
-			string[] before = Directory.Exists(storage) ? Directory.GetDirectories(storage) : new string[0];
-			Assert.Equal(0, migrmng("--deploy-scout", "--host=127.0.0.1", "--login=" + m_service.Login, "--password=" + m_service.Password).ExitCode);
-			Assert.Equal(0, migrmng("--select-platform", "--platform={E2F787BC-6863-4496-9A59-9E4D68A7FEA3}").ExitCode);
-			Assert.Equal(0, migrmng("--selectclient=cust-three").ExitCode);
-
-			Run backup = migrmng("--backup", "--nodownload");
-
-			Assert.True(backup.ExitCode == 0, backup.Stdout + backup.Stderr + m_service.Output);
-			string session = Directory.GetDirectories(storage).Except(before).Single();
-			XElement dump = XElement.Load(Path.Combine(session, "dump.xml"));
-			Directory.Delete(session, true);
-			Assert.Equal(new[] { "cust-three" }, dump.Descendants("client").Select(c => (string)c.Attribute("login")));
-			Assert.Equal("Finished", (string)XElement.Load(Path.Combine(m_dir, "session", "status.xml")).Attribute("state"));
-			Assert.False(Directory.Exists(Path.Combine(m_dir, "session", "dump")));
-		}
-	}
 }

@@ -47,7 +47,7 @@ namespace MigrmngTests
 		}
 	}
 
-	class Run
+	public class Run
 	{
 		public readonly Process Process;
 		public string Stdout;

@@ -7,39 +7,12 @@ namespace MigrmngTests
 {
 	/// <summary>The manager's commands against the agent service stand-in, each a migrmng run of its own.</summary>
 	[Collection(AgentServiceCollection.Name)]
-	public class ManagerTests
+	public class ManagerTests : AgentServiceSession
 	{
-		const string Helm3 = "{E2F787BC-6863-4496-9A59-9E4D68A7FEA3}";
 		const string Deprecated = "{0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0}";
 
-		readonly AgentServiceFixture m_service;
-		readonly string m_dir = Install.NewTempDir();
-		readonly string m_session;
-
-		public ManagerTests(AgentServiceFixture service)
+		public ManagerTests(AgentServiceFixture service) : base(service)
 		{
-			m_service = service;
-			m_session = Path.Combine(m_dir, "session");
-		}
-
-		Run migrmng(params string[] args)
-		{
-			string[] all = new string[args.Length + 2];
-			args.CopyTo(all, 0);
-			all[args.Length] = "--session-path=" + m_session;
-			all[args.Length + 1] = "--logs-directory=" + m_dir;
-			return Install.Exec("migrmng.exe", all);
-		}
-
-		Run deploy(string password)
-		{
-			return migrmng("--deploy-scout", "--host=127.0.0.1", "--login=" + m_service.Login, "--password=" + password);
-		}
-
-		void selectHelm3()
-		{
-			Assert.Equal(0, deploy(m_service.Password).ExitCode);
-			Assert.Equal(0, migrmng("--select-platform", "--platform=" + Helm3).ExitCode);
 		}
 
 		static XmlDocument xml(Run run)
