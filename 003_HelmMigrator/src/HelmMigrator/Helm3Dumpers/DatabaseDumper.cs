@@ -182,7 +182,9 @@ namespace HelmMigrator.Helm3Dumpers
 			// Each value is quoted so that spaces or quotes in the password or path can't split
 			// the arguments.
 			string process_args = string.Format("--host={0} --user={1} --password={2} --port={3} --routines --database --result-file={4} {5}",
-				QuoteArgument(db.ServerName), QuoteArgument(user), QuoteArgument(password), db.Port, QuoteArgument(filePath), QuoteArgument(db.Name));
+				QuoteArgument(db.ServerName), QuoteArgument(user), QuoteArgument(password), db.Port,
+				// The native tool gets the path with this system's separators.
+				QuoteArgument(filePath.Replace('\\', IOPath.DirectorySeparatorChar)), QuoteArgument(db.Name));
 
 			Diagnostics.Process dumper = new Diagnostics.Process();
 			ProcessStartInfo si = dumper.StartInfo;
