@@ -51,7 +51,8 @@ namespace MigrmngTests
 			XmlDocument dump = new XmlDocument();
 			dump.Load(localDump);
 			Assert.Equal("12.5", dump.DocumentElement.GetAttribute("dump-version"));
-			Assert.NotEmpty(Directory.GetFiles(Path.Combine(m_session, "dump", "resellers"), "*.zip", SearchOption.AllDirectories));
+			Assert.NotEmpty(Directory.GetFiles(Path.Combine(m_session, "dump", "resellers"), "private.zip", SearchOption.AllDirectories));
+			Assert.NotEmpty(Directory.GetFiles(Path.Combine(m_session, "dump", "resellers"), "helmsample_db.zip", SearchOption.AllDirectories));
 
 			MigratorConfig.ConfigsDirectory = m_dir;
 			MigratorConfig.DumpName = "session";

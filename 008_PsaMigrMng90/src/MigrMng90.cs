@@ -353,7 +353,8 @@ namespace PsaMigrMng90
 
 		/// <summary>
 		/// The content files a dump XML names (content-file elements, each relative to the folder
-		/// its nearest owner with a path attribute was registered at), relative to the dump folder.
+		/// registered for its site, the path attribute of the domain or site it belongs to), relative
+		/// to the dump folder.
 		/// </summary>
 		static IEnumerable<string> contentFiles(string dumpFile)
 		{
@@ -362,7 +363,7 @@ namespace PsaMigrMng90
 			List<string> files = new List<string>();
 			foreach (XmlElement file in doc.SelectNodes("//content-file"))
 			{
-				XmlElement owner = (XmlElement)file.SelectSingleNode("ancestor::*[@path][1]");
+				XmlElement owner = (XmlElement)file.SelectSingleNode("(ancestor::domain[@path] | ancestor::site[@path])[last()]");
 				List<string> parts = new List<string>();
 				foreach (string part in ((owner == null ? "" : owner.GetAttribute("path")) + "/" + file.InnerText).Split('/', '\\'))
 				{
