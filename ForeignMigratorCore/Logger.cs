@@ -34,8 +34,6 @@ namespace ForeignMigratorCore.Logger
 			m_filePath = filePath;
 		}
 
-		public string FilePath { get { return m_filePath; } }
-
 		protected abstract bool Accepts(LogLevel level);
 
 		public override void Write(LogLevel level, DateTime time, string message, string details)

@@ -9,7 +9,6 @@ namespace ForeignMigratorCore
 	/// </summary>
 	public static class MigratorConfig
 	{
-		static string s_workDirectory;
 		static string s_logsDirectory;
 		static string s_configsDirectory;
 		static string s_dumpName;
@@ -20,12 +19,11 @@ namespace ForeignMigratorCore
 			get { return Path.GetDirectoryName(typeof(MigratorConfig).Assembly.Location); }
 		}
 
+		/// <summary>Becomes the process's current directory.</summary>
 		public static string WorkDirectory
 		{
-			get { return s_workDirectory ?? PMMInstallDir; }
 			set
 			{
-				s_workDirectory = value;
 				if (Directory.Exists(value))
 					Environment.CurrentDirectory = value;
 			}

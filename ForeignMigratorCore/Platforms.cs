@@ -30,8 +30,7 @@ namespace ForeignMigratorCore
 	{
 		public static IEnumerable<IMigratorPlatform> GetMigratorPlatforms()
 		{
-			foreach (MigratorPlatform platform in platforms())
-				yield return platform;
+			return platforms();
 		}
 
 		/// <summary>The platform with this id, or null.</summary>

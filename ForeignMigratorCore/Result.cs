@@ -51,14 +51,14 @@ namespace ForeignMigratorCore
 		}
 
 		/// <summary>Writes an execution-result document: status, exit code (when known) and the error messages.</summary>
-		internal static void Write(TextWriter w, int? code, IEnumerable<string> messages)
+		internal static void Write(TextWriter w, int? code, IList<string> messages)
 		{
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Indent = true;
 			using (XmlWriter xw = XmlWriter.Create(w, settings))
 			{
 				xw.WriteStartElement("execution-result");
-				xw.WriteAttributeString("status", code == 0 && !messages.GetEnumerator().MoveNext() ? "success" : "error");
+				xw.WriteAttributeString("status", code == 0 && messages.Count == 0 ? "success" : "error");
 				if (code != null)
 					xw.WriteAttributeString("code", code.ToString());
 				foreach (string message in messages)

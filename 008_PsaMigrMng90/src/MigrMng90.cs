@@ -37,6 +37,7 @@ namespace PsaMigrMng90
 		ManagerState m_state;
 		CrossSysAgent m_crossSysAgent;
 		IScout m_scout;
+		string m_operation;
 
 		static string configFile(string name)
 		{
@@ -77,12 +78,12 @@ namespace PsaMigrMng90
 				File.Move(tmp, file);
 		}
 
-		void setStatus(MigratorManagerState st, string operation, string stage, string message)
+		void setStatus(MigratorManagerState st, string stage, string message)
 		{
 			XmlDocument doc = new XmlDocument();
 			XmlElement root = doc.CreateElement("migration-status");
 			root.SetAttribute("state", st.ToString());
-			root.SetAttribute("operation", operation);
+			root.SetAttribute("operation", m_operation);
 			root.SetAttribute("stage", stage);
 			if (message != null)
 				root.AppendChild(doc.CreateElement("message")).InnerText = message;
@@ -90,18 +91,25 @@ namespace PsaMigrMng90
 			writeAtomic(c_statusFile, fs => doc.Save(fs));
 		}
 
+		/// <summary>The running operation has reached a stage.</summary>
+		void stage(string name)
+		{
+			setStatus(MigratorManagerState.InProgress, name, null);
+		}
+
 		/// <summary>Runs one long operation with its status kept up to date for --get-status.</summary>
 		void run(string operation, Action action)
 		{
-			setStatus(MigratorManagerState.InProgress, operation, "started", null);
+			m_operation = operation;
+			stage("started");
 			try
 			{
 				action();
-				setStatus(MigratorManagerState.Finished, operation, "finished", null);
+				setStatus(MigratorManagerState.Finished, "finished", null);
 			}
 			catch (Exception ex)
 			{
-				setStatus(MigratorManagerState.Failed, operation, "failed", ex.Message);
+				setStatus(MigratorManagerState.Failed, "failed", ex.Message);
 				throw;
 			}
 		}
@@ -270,7 +278,7 @@ namespace PsaMigrMng90
 				desc.m_DeferredContentMode = contentTransportRsync;
 				desc.m_MssqlNativeBackupModeSupported = mssqlNativeBackupMode;
 				desc.m_RegisteredDbServersInfo = remoteDbServersFile == null ? null : File.ReadAllText(remoteDbServersFile);
-				setStatus(MigratorManagerState.InProgress, "backup", "dump", null);
+				stage("dump");
 				desc = agent.PrepareDump(desc, state.SelectedObjects);
 				if (agent.Status != AgentStatus.Ready)
 					throw new MigratorException(PMMLocalization.GetString(PMMLocalization.ERR_CANNOT_PREPARE_PLATFORMMIGRATION, state.PlatformID));
@@ -321,7 +329,7 @@ namespace PsaMigrMng90
 		void download(bool deleteDump)
 		{
 			DumpDescription desc = preparedDump();
-			setStatus(MigratorManagerState.InProgress, "download", "download", null);
+			stage("download");
 			desc.m_LocalNativeDumpDirectory = Path.Combine(MigratorConfig.DumpConfigDirectory, "dump");
 			desc.m_LocalTransformedDumpDirectory = Path.Combine(MigratorConfig.DumpConfigDirectory, "transformed");
 			Directory.CreateDirectory(desc.m_LocalNativeDumpDirectory);
@@ -342,7 +350,7 @@ namespace PsaMigrMng90
 			if (deleteDump)
 				scout().RemoveDumpStorage(desc);
 
-			setStatus(MigratorManagerState.InProgress, "download", "transform", null);
+			stage("transform");
 			using (FileStream fs = File.Create(Path.Combine(Path.GetDirectoryName(desc.m_LocalNativeDumpDirectory), c_dumpDataFile)))
 				new BinaryFormatter().Serialize(fs, desc);
 			transformer(desc).TransformDump(desc);

@@ -31,14 +31,15 @@ namespace psacontentfile
 			{
 				throw new NotSupportedException("Split archives are not supported.");
 			}
-			// .NET has no stronger level than Optimal (zlib's default), so both levels use it.
-			Level = System.IO.Compression.CompressionLevel.Optimal;
 			Directory.CreateDirectory(dir);
 			m_file = new FileStream(Path.Combine(dir, name + ext), FileMode.Create);
 			m_archive = new ZipArchive(m_file, ZipArchiveMode.Create);
 		}
 
-		private System.IO.Compression.CompressionLevel Level { get; set; }
+		/// <summary>
+		/// .NET has no stronger level than Optimal (zlib's default), so both levels use it.
+		/// </summary>
+		private const System.IO.Compression.CompressionLevel Level = System.IO.Compression.CompressionLevel.Optimal;
 
 		public void addFileToZip(string nameInZip, string file)
 		{

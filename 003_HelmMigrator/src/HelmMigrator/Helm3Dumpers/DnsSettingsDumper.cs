@@ -30,7 +30,7 @@ namespace HelmMigrator.Helm3Dumpers
 			{
 				try
 				{
-					records.Add(DumpRecord(record, TemplateDomain));
+					records.Add(DumpDnsRecord(record, TemplateDomain));
 				}
 				catch (Exception e)
 				{
@@ -41,18 +41,10 @@ namespace HelmMigrator.Helm3Dumpers
 		}
 
 		/// <summary>
-		/// Throws for a record that cannot be migrated; the caller reports it.
-		/// </summary>
-		public static DnsRec DumpDnsRecord(CDNSRecord record, string domainName)
-		{
-			return DumpRecord(record, domainName);
-		}
-
-		/// <summary>
 		/// Names relative to the zone ("www", "" or "@" for the zone itself) become full names, and
-		/// a trailing dot is dropped.
+		/// a trailing dot is dropped. Throws for a record that cannot be migrated; the caller reports it.
 		/// </summary>
-		private static DnsRec DumpRecord(CDNSRecordBase record, string zone)
+		public static DnsRec DumpDnsRecord(CDNSRecordBase record, string zone)
 		{
 			DnsRec rec = new DnsRec { src = FullName(record.Name, zone) };
 			string data = (record.Data ?? "").Trim();
