@@ -105,7 +105,7 @@ namespace MigrmngTests
 			TcpClient held = listener.AcceptTcpClient();
 
 			Run status = null;
-			for (int i = 0; i < 100 && (status == null || status.ExitCode != 0); i++)
+			for (int i = 0; i < 100 && (status == null || status.Stdout.Trim() == "<starting/>"); i++)
 				status = Install.Exec("migrmng.exe", "--get-status", "--session-path=" + session);
 			Assert.Equal(0, status.ExitCode);
 			XmlDocument doc = new XmlDocument();
@@ -117,6 +117,15 @@ namespace MigrmngTests
 			Assert.True(busy.Process.WaitForExit(60000));
 			held.Close();
 			listener.Stop();
+		}
+
+		/// <summary>Before a --withstatus run serves the session path, --get-status answers that it is starting.</summary>
+		[Fact]
+		public void StatusBeforeTheRunServesIsStarting()
+		{
+			Run status = Install.Exec("migrmng.exe", "--get-status", "--session-path=" + Path.Combine(m_dir, "session"));
+			Assert.Equal(0, status.ExitCode);
+			Assert.Equal("<starting/>", status.Stdout.Trim());
 		}
 
 		[Fact]

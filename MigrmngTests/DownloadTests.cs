@@ -83,6 +83,19 @@ namespace MigrmngTests
 			Assert.True(long.Parse(speed.Stdout) > 0, speed.Stdout);
 		}
 
+		/// <summary>A --timeout that is no number keeps the default timeout.</summary>
+		[Fact]
+		public void DownloadSpeedWithATimeoutThatIsNoNumber()
+		{
+			selectHelm3();
+			ok("--selectclient=cust-three");
+			ok("--backup", "--nodownload");
+
+			Run speed = migrmng("--get-download-speed", "--timeout=abc");
+			Assert.Equal(0, speed.ExitCode);
+			Assert.True(long.Parse(speed.Stdout) > 0, speed.Stdout);
+		}
+
 		[Fact]
 		public void ConverterFailureFailsTheDownload()
 		{

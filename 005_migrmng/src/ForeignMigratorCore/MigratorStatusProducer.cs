@@ -72,12 +72,10 @@ namespace ForeignMigratorCore
                 bool result = false;
                 try
                 {
-                    // If the Connect above failed, this dereferences null and the
-                    // NullReferenceException propagates; only WebException is swallowed.
                     result = m_migrStatusProducer.CheckConnection();
 
                 }
-                catch (WebException)
+                catch (Exception)
                 {
                 }
 

@@ -253,10 +253,8 @@ namespace migrmng
 				case "--get-download-speed":
 					const int defaultTimeout = 10000;
 					int timeout = defaultTimeout;
-					// If --timeout does not parse, TryParse sets timeout to 0 rather than keeping
-					// the 10000 default.
-					if (parser.Contains("--timeout"))
-						int.TryParse(parser["--timeout"], out timeout);
+					if (parser.Contains("--timeout") && !int.TryParse(parser["--timeout"], out timeout))
+						timeout = defaultTimeout;
 					long cpsInKilobyteFormat = getMigrationManager().GetDownloadSpeed(timeout);
 					ConsoleWriteUT8(cpsInKilobyteFormat.ToString());
 					break;
