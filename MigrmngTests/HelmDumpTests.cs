@@ -166,6 +166,67 @@ namespace MigrmngTests
 			}
 		}
 
+		/// <summary>A second dump into the same folder (the agent's dump folder of a session) replaces the first.</summary>
+		[Fact]
+		public void PrepareDump_Again_ReplacesTheEarlierDump()
+		{
+			sample();
+			prepare(select(client("cust-three")));
+			XElement dump = prepare(select(client("cust-two")));
+
+			Assert.Equal(AgentStatus.Ready, m_agent.Status);
+			Assert.Equal(new[] { "cust-two" }, values(dump, "//client/@login"));
+		}
+
+		/// <summary>
+		/// Any other failure (here the result file of a fatal error cannot be written: a folder holds its name)
+		/// reaches the caller as it is, and the dump folder goes with all it holds.
+		/// </summary>
+		[Fact]
+		public void PrepareDump_Failing_ThrowsItsErrorAndRemovesTheDumpFolder()
+		{
+			HelmData.DataFile = Path.Combine(m_dir, "missing.xml");
+			Directory.CreateDirectory(Path.Combine(DumpDir, "migration.result"));
+
+			Assert.Throws<UnauthorizedAccessException>(() => prepare(null));
+			Assert.False(Directory.Exists(DumpDir));
+		}
+
+		/// <summary>
+		/// Cust-one's package with a second domain, a Text/CSV ODBC DSN, an MS SQL database (no SQL Server here, so
+		/// its content fails) and an IMail6 mail service with a quota of 50 MB.
+		/// </summary>
+		[Fact]
+		public void PrepareDump_PackageWithSeveralDomainsAndUnsupportedParts()
+		{
+			sample(d =>
+			{
+				d.Add(row("Domain", "DomainId", 4, "PackageId", 3, "DomainName", "alpha-one-extra.example", "DomainStatus", 0, "SubDomainId", 0,
+					"DomainAliasId", 0, "LastModified", "2008-05-01T12:00:00", "CurrentDiskspaceUsage", 1, "FriendlyName", "alpha-one-extra.example"));
+				d.Add(row("DomainProperty", "DomainId", 4, "PropertyName", "DefaultDocs", "PropertyValue", "index.html"));
+				d.Add(row("ODBCDSN", "ODBCDSNId", 2, "DomainId", 1, "DSNType", 3, "DSNName", "csv_dsn", "DBId", 0, "FileLocation", "data.csv"));
+				d.Add(row("Database", "DataBaseId", 2, "DomainId", 1, "DBType", 55, "DBName", "helmsample_mssql", "DBServerName", "127.0.0.1",
+					"DBPort", 1, "ServiceSetId", 6, "DBSize", 1));
+				d.Add(row("DatabaseUser", "DataBaseUserId", 2, "DatabaseId", 2, "DBUserName", "mssql_user", "DBPassword", "Db-MsSql-2008"));
+				set(d, "Service", "ServiceId", "2", "InterfaceId", 8);
+				set(d, "Service", "ServiceId", "2", "InterfaceName", "IMail6");
+				set(d, "ServiceProperty", "ServiceId", "2", "ServicePropertyName", "MaxMailboxSizeInMB");
+				set(d, "ServiceProperty", "ServiceId", "2", "ServicePropertyValue", 50);
+			});
+			XElement dump = prepare(select(client("cust-one")));
+
+			// The lowest domain is the main one, the other its site; the Text/CSV DSN is left out; the MS SQL
+			// database keeps its user, without content; 50 MB of IMail6 in bytes.
+			XElement domain = dump.XPathSelectElement("//client[@login='cust-one']/domains/domain");
+			Assert.Equal("alpha-one.example", (string)domain.Attribute("name"));
+			Assert.Equal(new[] { "alpha-one-extra.example" }, values(domain, "phosting/sites/site/@name"));
+			Assert.Equal(new[] { "helmsample_dsn" }, values(domain, ".//odbc-dsn/@name"));
+			XElement mssql = domain.XPathSelectElement("databases/database[@name='helmsample_mssql']");
+			Assert.Equal("mssql_user", value(mssql, "dbuser/@name"));
+			Assert.Empty(mssql.Elements("content"));
+			Assert.Equal("52428800", value(domain, "mailsystem/mailname[@name='info']/mailbox/@quota"));
+		}
+
 		/// <summary>A fatal error (Helm not readable, a selection that is no list) ends the dump with its result file and an empty dump.</summary>
 		[Theory]
 		[InlineData("missing.xml", "<migration-objects-list/>", "missing.xml is not found")]

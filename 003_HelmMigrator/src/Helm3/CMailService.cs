@@ -38,7 +38,7 @@ namespace Helm3
             { Interface.MailEnable, new MailPropertiesProvider("MaxMailboxSizeInKB", 1024) },
             { Interface.SmarterMail2, new MailPropertiesProvider("MaxMailboxSizeInMB", 1048576) },
             { Interface.MerakMail4, new MailPropertiesProvider(null, 0) },
-            { Interface.IMail6, new MailPropertiesProvider("MaxMailboxSizeInMB", 1) },
+            { Interface.IMail6, new MailPropertiesProvider("MaxMailboxSizeInMB", 1048576) },
             { Interface.hMailServer, new MailPropertiesProvider("MaxMailboxSizeInMB", 1048576) },
             { Interface.MDaemonMail, new MailPropertiesProvider("MaxMailboxSizeInMB", 1048576) }
         };

@@ -176,8 +176,7 @@ namespace HelmMigrator
 
 		private void Abort()
 		{
-			// Directory.Delete without recursion throws if the directory is not empty.
-			System.IO.Directory.Delete(m_dumpDesc.m_RemoteNativeDumpDirectory);
+			System.IO.Directory.Delete(m_dumpDesc.m_RemoteNativeDumpDirectory, true);
 		}
 
 		private static DumpInfo GenerateDumpInfo()

@@ -82,8 +82,6 @@ namespace HelmMigrator.Helm3Dumpers
 							IssueSeverity.Error,
 							string.Format("Database can't be dumped with error {0}.", e.Message),
 							string.Format("Database '{0}' content will not be migrated.", helmDatabase.Name)));
-						// A failed content dump drops the whole database record, users included.
-						continue;
 					}
 				}
 

@@ -72,8 +72,7 @@ namespace HelmMigrator.Helm3Dumpers
 		/// </summary>
 		public override void AddFileToRepository(string fileName, string dstPath, string dstName)
 		{
-			// File.Copy does not overwrite, so an existing destination file causes an exception.
-			File.Copy(fileName, Path.Combine(Path.Combine(m_params.m_sessionPath, dstPath), dstName));
+			File.Copy(fileName, Path.Combine(Path.Combine(m_params.m_sessionPath, dstPath), dstName), true);
 		}
 	}
 }

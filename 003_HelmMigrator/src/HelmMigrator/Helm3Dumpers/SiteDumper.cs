@@ -623,7 +623,7 @@ namespace HelmMigrator.Helm3Dumpers
 						                                  string.Format("Text file ODBC DSNs are not supported by Plesk"),
 						                                  string.Format("ODBC DSN '{0}' will not be migrated.",
 						                                                helmDsn.Name)));
-						break;
+						continue;
 					case Helm3.ODBCDSNType.MSSQL7:
 					case Helm3.ODBCDSNType.MySQL:
 					case Helm3.ODBCDSNType.MSSQL2K:
@@ -635,8 +635,6 @@ namespace HelmMigrator.Helm3Dumpers
 							context.Report.AddIssue(new Issue("odbc-database-not-found", IssueSeverity.Error,
 							                                  "Database referenced by ODBC DSN record is not found.",
 							                                  string.Format("ODBC DSN '{0}' will not be migrated.", helmDsn.Name)));
-							// Unlike the break cases, continue leaves this DSN out of the result
-							// entirely.
 							continue;
 						}
 						Helm3.CService dbService = Helm3.CService.GetByDomain(helmDB.DomainId, helmDB.ServiceSetId, Helm3.ServiceType.Database);
@@ -662,7 +660,7 @@ namespace HelmMigrator.Helm3Dumpers
 						context.Report.AddIssue(new Issue("unknown-odbc-dsn-type", IssueSeverity.Error,
 						                                  "ODBC DSN has unknown type.",
 						                                  string.Format("ODBC DSN '{0}' will not be migrated.", helmDsn.Name)));
-						break;
+						continue;
 				}
 
 				dsns.Add(dsn);

@@ -29,10 +29,9 @@ namespace HelmMigrator.Helm3Dumpers
 			context.IpAddress = ChooseSubscriptionIp(context, helmDomains);
 			SiteDump mainDomain;
 			CDomain helmMainDomain = SelectMainDomain(context, helmDomains);
-			// A real main site is used only when the package has exactly one domain; with several,
-			// a generated fake main domain holds the subscription and every real domain becomes an
-			// extra site.
-			if (helmDomains.Count == 1 && helmMainDomain != null)
+			// A generated fake main domain holds the subscription only when no real main domain is
+			// found; every other real domain becomes an extra site.
+			if (helmMainDomain != null)
 			{
 				context.MainDomainName = helmMainDomain.Name;
 				mainDomain = DumpSite(context, helmMainDomain, fsCreator);
