@@ -78,22 +78,13 @@ namespace MigrmngTests
 			Assert.True(File.Exists(localDump));
 			Assert.True(Directory.Exists(remote));
 
-			Run speed = migrmng("--get-download-speed", "--timeout=5000");
-			Assert.Equal(0, speed.ExitCode);
-			Assert.True(long.Parse(speed.Stdout) > 0, speed.Stdout);
-		}
-
-		/// <summary>A --timeout that is no number keeps the default timeout.</summary>
-		[Fact]
-		public void DownloadSpeedWithATimeoutThatIsNoNumber()
-		{
-			selectHelm3();
-			ok("--selectclient=cust-three");
-			ok("--backup", "--nodownload");
-
-			Run speed = migrmng("--get-download-speed", "--timeout=abc");
-			Assert.Equal(0, speed.ExitCode);
-			Assert.True(long.Parse(speed.Stdout) > 0, speed.Stdout);
+			// A --timeout that is no number keeps the default timeout.
+			foreach (string timeout in new[] { "5000", "abc" })
+			{
+				Run speed = migrmng("--get-download-speed", "--timeout=" + timeout);
+				Assert.Equal(0, speed.ExitCode);
+				Assert.True(long.Parse(speed.Stdout) > 0, timeout + ": " + speed.Stdout);
+			}
 		}
 
 		[Fact]
