@@ -22,6 +22,8 @@ namespace MigrmngTests
 		{
 			Run run = Install.Exec("migrmng.exe", args);
 			Assert.Equal(0, run.ExitCode);
+			Assert.Contains("--deploy-scout", run.Stdout);
+			Assert.Contains("--backup", run.Stdout);
 			Assert.Contains(logged, File.ReadAllText(Path.Combine(Install.Dir, "logs", "Migration.log")));
 		}
 

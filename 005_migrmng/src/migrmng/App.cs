@@ -537,6 +537,31 @@ namespace migrmng
 		private static
 		void usage()
 		{
+			Console.WriteLine("Usage: migrmng <command> [options]");
+			Console.WriteLine("Commands:");
+			Console.WriteLine("  --get-platforms                      the platforms this install migrates from");
+			Console.WriteLine("  --deploy-scout --host=H --login=L --password=P [--transport=Https|WindowsNetworking] [--system-type=windows|unix] [--port=N]");
+			Console.WriteLine("                                       connects to the agent service on the source host");
+			Console.WriteLine("  --get-host-info                      the panels detected on the source host");
+			Console.WriteLine("  --select-platform --platform={id}    selects the source platform");
+			Console.WriteLine("  --get-accounts                       the accounts list of the source panel");
+			Console.WriteLine("  --select-accounts --accounts-file=F  the accounts to migrate");
+			Console.WriteLine("  --selectclient=NAME                  selects one client with its reseller and domains");
+			Console.WriteLine("  --get-ip-map                         the source's shared and exclusive IP addresses");
+			Console.WriteLine("  --set-migration-parameter --parameter=N --value=V");
+			Console.WriteLine("                                       sets a migration parameter");
+			Console.WriteLine("  --backup [--nodownload] [--preserve-dump] [--content-transport=rsync] [--mssql-native-backup-mode-supported] [--remote-db-servers-file=F]");
+			Console.WriteLine("                                       dumps the selected accounts, downloads and transforms the dump");
+			Console.WriteLine("  --download [--preserve-dump]         downloads and transforms a dump made with --nodownload");
+			Console.WriteLine("  --get-download-speed [--timeout=ms]  bytes per second of a transfer of the dump");
+			Console.WriteLine("  --remove-scout [--clear-files]       ends the session on the agent service");
+			Console.WriteLine("  --get-status                         the status of a --withstatus run with the same --session-path");
+			Console.WriteLine("  --stop                               ends every other migrmng process");
+			Console.WriteLine("Options of every command:");
+			Console.WriteLine("  --session-path=P | --dumps-dir=P | --dump-directory=D --dump-name=N");
+			Console.WriteLine("                                       where the session's state goes (D must be absolute)");
+			Console.WriteLine("  --logs-directory=L                   where the logs go");
+			Console.WriteLine("  --withstatus                         serves the run's status over IPC");
 		}
 
 		/// <summary>
