@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
@@ -98,11 +99,15 @@ namespace MigrmngTests
 			Assert.Contains("Unable to convert dump to last Panel format", run.Stdout);
 		}
 
-		/// <summary>A 404 is taken for a file the agent has not written yet and asked again; other HTTP errors end the download at once.</summary>
+		/// <summary>
+		/// A 404 is taken for a file the agent has not written yet and asked again; other HTTP errors, and a
+		/// download that does not end within its timeout, end the download at once.
+		/// </summary>
 		[Theory]
-		[InlineData("secret", 2, true)]
-		[InlineData("wrong", 1, false)]
-		public void DownloadRetriesOnlyNotFound(string password, int requests, bool downloaded)
+		[InlineData("secret", 2, null)]
+		[InlineData("wrong", 1, WebExceptionStatus.ProtocolError)]
+		[InlineData("stalled", 1, WebExceptionStatus.RequestCanceled)]
+		public void DownloadRetriesOnlyNotFound(string password, int requests, WebExceptionStatus? failure)
 		{
 			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
@@ -122,7 +127,10 @@ namespace MigrmngTests
 						HttpListenerContext context = server.GetContext();
 						HttpListenerBasicIdentity user = (HttpListenerBasicIdentity)context.User.Identity;
 						int request = Interlocked.Increment(ref served);
-						context.Response.StatusCode = user.Password != "secret" ? 403 : request == 1 ? 404 : 200;
+						// No answer comes while the test runs.
+						if (user.Password == "stalled")
+							continue;
+						context.Response.StatusCode = user.Password == "wrong" ? 403 : request == 1 ? 404 : 200;
 						if (context.Response.StatusCode == 200)
 							context.Response.OutputStream.Write(new byte[] { 1, 2, 3 }, 0, 3);
 						context.Response.Close();
@@ -140,10 +148,10 @@ namespace MigrmngTests
 			{
 				using (HttpsRemoteFileSystem fs = new HttpsRemoteFileSystem(connParams, new HttpsFileSystemSettings(m_dir, new Uri(string.Format("http://127.0.0.1:{0}/", port)), "u", password)))
 				{
-					if (downloaded)
+					if (failure == null)
 						fs.DownloadFile("file", local, true, 60000);
 					else
-						Assert.Equal(WebExceptionStatus.ProtocolError, Assert.Throws<WebException>(() => fs.DownloadFile("file", local, true, 60000)).Status);
+						Assert.Equal(failure, Assert.Throws<WebException>(() => fs.DownloadFile("file", local, true, password == "stalled" ? 1000 : 60000)).Status);
 				}
 			}
 			finally
@@ -152,7 +160,17 @@ namespace MigrmngTests
 				thread.Join();
 			}
 			Assert.Equal(requests, served);
-			Assert.Equal(downloaded ? 3 : 0, new FileInfo(local).Length);
+			Assert.Equal(failure == null ? 3 : 0, new FileInfo(local).Length);
+		}
+
+		/// <summary>The download's HTTPS connections take only a certificate that passes the system's checks.</summary>
+		[Fact]
+		public void DownloadRefusesACertificateThatFailsItsChecks()
+		{
+			ConnectionParameters connParams = new ConnectionParameters(new Uri("http://127.0.0.1:1/WinAgentURI"), ConnectionParameters.SystemType.Windows, "admin", "pw");
+			using (new HttpsRemoteFileSystem(connParams, new HttpsFileSystemSettings(m_dir, new Uri("https://127.0.0.1:1/"), "u", "p")))
+				foreach (SslPolicyErrors errors in new[] { SslPolicyErrors.RemoteCertificateNameMismatch, SslPolicyErrors.RemoteCertificateChainErrors })
+					Assert.False(ServicePointManager.ServerCertificateValidationCallback(null, null, null, errors));
 		}
 	}
 }

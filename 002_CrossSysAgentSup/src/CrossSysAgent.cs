@@ -336,6 +336,8 @@ namespace CrossSysAgentSup
             Logger.Info(String.Format("CrossSysAgent::removeScoutFromWindowsHost started Host ({0})", connParams.m_HostName));
 
             IScout scout = connectToWindowsHost(connParams);
+            if (scout == null)
+                throw new MigratorException(CSAgentLocalization.Format("ERR_UNABLE_CONNECT_TO_REMOTE_HOST", connParams.m_HostName));
             scout.EndSession(connParams.m_sessionKey);
 
             Logger.Debug("CrossSysAgent::removeScoutFromWindowsHost finished");

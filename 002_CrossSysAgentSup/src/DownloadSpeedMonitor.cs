@@ -47,7 +47,7 @@ namespace CrossSysAgentSup
         public long GetTransferSpeed()
         {
             long elapsedTime = m_transferWatch.ElapsedMilliseconds != 0 ? m_transferWatch.ElapsedMilliseconds : 1;
-            return (BytesReceived / elapsedTime) * 1000;
+            return BytesReceived * 1000 / elapsedTime;
         }
 
         #endregion

@@ -25,7 +25,7 @@ namespace CrossSysAgentSup
         {
             ServicePointManager.ServerCertificateValidationCallback +=
                 new RemoteCertificateValidationCallback(
-                    (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors != SslPolicyErrors.RemoteCertificateNotAvailable);
+                    (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
         }
 
         #endregion
@@ -121,8 +121,10 @@ namespace CrossSysAgentSup
                         bool force = m_waitObject.WaitOne(timeout);
                         if (!force)
                         {
-                            // WebClient always throws exception here.
+                            // The cancelled download completes with an error; its callback is waited for,
+                            // so that the error is seen below.
                             wc.CancelAsync();
+                            m_waitObject.WaitOne();
                         }
                     }
 
@@ -141,6 +143,12 @@ namespace CrossSysAgentSup
                 }
                 catch (WebException we)
                 {
+                    // A download cancelled at its timeout is not asked again.
+                    if (we.Status == WebExceptionStatus.RequestCanceled)
+                    {
+                        throw;
+                    }
+
                     if (we.Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)we.Response).StatusCode != HttpStatusCode.NotFound)
                     {
                         // NOTE: We have to ignore 404's (while log file was written syncrhonous, it could haven't been written by an agent).
@@ -221,6 +229,7 @@ namespace CrossSysAgentSup
                     m_connParams = null;
                     m_fsSettings = null;
                     m_credentialCache = null;
+                    m_waitObject.Close();
                 }
             }
 

@@ -28,13 +28,13 @@ namespace CrossSysAgentSup
 
             Logger.Info(string.Format("WNetRemoteFileSystem::WNetRemoteFileSystem try connect to host {0}", connParams.m_HostName));
 
-            // don't save this connection
-            var winConnection = new RemoteWinConnection();
+            // kept so that Dispose releases it
+            m_winConnection = new RemoteWinConnection();
 
             // The stored admin password is decrypted only for this call. The connection is opened
             // against the ADMIN$ share so that the UNC paths built by getFullRemotePath can be
             // reached.
-            winConnection.ConnectToNetworkResource(connParams.m_HostName, connParams.m_AdminLogin, PsaFactory.Psafactory.psa.DecryptPassword(connParams.m_AdminPassword), @"ADMIN$");
+            m_winConnection.ConnectToNetworkResource(connParams.m_HostName, connParams.m_AdminLogin, PsaFactory.Psafactory.psa.DecryptPassword(connParams.m_AdminPassword), @"ADMIN$");
 
             Logger.Info(string.Format("WNetRemoteFileSystem::WNetRemoteFileSystem successfully connected to host {0}", connParams.m_HostName));
         }

@@ -124,7 +124,7 @@ namespace CrossSysAgentSup
                 throw new ArgumentNullException("platformID");
 
             m_scout.InitializeInternalAgent(platformID);
-            IAgent agent = Activator.GetObject(typeof (IWindowsScout),
+            IAgent agent = Activator.GetObject(typeof (IAgent),
                 m_connParams.GetRemotingObjectUri(typeof(IAgent))) as IAgent;
 
             //Check protocol version

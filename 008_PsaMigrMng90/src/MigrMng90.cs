@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Xml;
 using CrossSysAgentSup;
@@ -303,7 +304,14 @@ namespace PsaMigrMng90
 			{
 				using (IRemoteFileSystem fs = scout().GetRemoteFileSystem(desc))
 				{
-					fs.DownloadFile(desc.m_LocalNativeDumpFileName, tmp, true, timeout);
+					try
+					{
+						fs.DownloadFile(desc.m_LocalNativeDumpFileName, tmp, true, timeout);
+					}
+					catch (WebException e) when (e.Status == WebExceptionStatus.RequestCanceled)
+					{
+						// The transfer is measured up to the timeout.
+					}
 					return fs.GetDownloadSpeed();
 				}
 			}
