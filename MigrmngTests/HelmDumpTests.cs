@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using ForeignMigratorCore;
@@ -364,7 +365,8 @@ namespace MigrmngTests
 		[InlineData("GB", "FaxNumber", "+44 (20) 7946-0000", "PINFO_FAX", "+44 (20) 7946-0000", false)]
 		[InlineData("GB", "FaxNumber", "call me", "PINFO_FAX", null, true)]
 		[InlineData("GB", "Town", "X", "PINFO_CITY", null, true)]
-		[InlineData("GB", "Town", "", "PINFO_CITY", null, true)]
+		[InlineData("GB", "Town", "", "PINFO_CITY", null, false)]
+		[InlineData("GB", "Town", null, "PINFO_CITY", null, false)]
 		public void AccountDetails_AreMadeValid(string country, string column, string helmValue, string pinfo, string expected, bool noted)
 		{
 			sample(d =>
@@ -402,6 +404,29 @@ namespace MigrmngTests
 			Assert.Equal(expected, value(dump, template
 				? "server/account-templates/reseller-template[@name='Reseller Silver']/template-item[@name='" + limit + "']"
 				: "//domain[@name='beta-one.example']/limits-and-permissions/limit[@name='" + limit + "']"));
+		}
+
+		/// <summary>A hosting plan's mail service and webmail follow its mail flag, whatever its web and statistics flags.</summary>
+		[Fact]
+		public void PlanTemplate_MailFollowsTheMailFlag()
+		{
+			sample(d => set(d, "Plan", "PlanId", "4", "WebEnabled", false));
+			XElement dump = prepare(select(client("cust-three")));
+
+			XElement template = dump.XPathSelectElement("//domain-template[@name='Beta Basic']");
+			Assert.Equal("physical", value(template, "template-item[@name='mail_service']"));
+			Assert.Equal("true", value(template, "template-item[@name='mail_webmail_access']"));
+		}
+
+		/// <summary>A step in a field that starts at 1 (days of month, months) counts from 1: */2 is 1, 3, 5, ...</summary>
+		[Fact]
+		public void ScheduledTask_StepsCountFromTheFieldsFirstValue()
+		{
+			sample(d => set(d, "WebScheduler", "WebSchedulerId", "1", "ExecMonth", "*/2"));
+			XElement dump = prepare(select(client("cust-one")));
+
+			XElement cron = XElement.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(value(dump, "//sysuser/@cron"))));
+			Assert.Equal("10101010101", (string)cron.Descendants("stamp").Single().Attribute("Months"));
 		}
 	}
 }

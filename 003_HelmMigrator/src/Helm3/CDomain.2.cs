@@ -122,7 +122,7 @@ namespace Helm3
 			bool isValid = true;
 			for (a_cnt = zone.Length - 1; a_cnt >= 0 && isValid; a_cnt -= 1)
 			{
-				if(dotCount == 0 && !DotnetStringHelper.IsGeneralLetterOrNumberOrUnderscoreChar(zone[a_cnt]))
+				if(dotCount == 0 && zone[a_cnt] != '.' && !DotnetStringHelper.IsGeneralLetterOrNumberOrUnderscoreChar(zone[a_cnt]))
 				{
 					isValid = false;
 					break;

@@ -289,11 +289,10 @@ namespace Helm3Agent
 
             string domainName;
             bool hasFakeName;
-            // The real domain name is used only when the package has exactly one domain and a main
-            // domain was selected. Packages with zero or several domains get the generated name
-            // from fakeDomainNames, which must hold an entry for every package id, or the lookup
-            // throws.
-            if (domains.Count == 1 && mainDomain != null)
+            // The real domain name is used whenever a main domain was selected. Packages without one
+            // get the generated name from fakeDomainNames, which must hold an entry for each such
+            // package id, or the lookup throws.
+            if (mainDomain != null)
             {
                 domainName = mainDomain.Name;
                 hasFakeName = false;

@@ -223,9 +223,9 @@ namespace HelmMigrator.Helm3Dumpers
 			// older accounts keep their names and later clashes get the suffixes.
 			users.Sort((x, y) =>
 				x.AccountName == y.AccountName ? 0 :
-				(x.AccountName == "ADMIN" || !x.SignUpDate.HasValue) ? -1 :
-				(y.AccountName == "ADMIN" || !y.SignUpDate.HasValue) ? 1 :
-				x.SignUpDate.Value.CompareTo(y.SignUpDate.Value)
+				x.AccountName == "ADMIN" ? -1 :
+				y.AccountName == "ADMIN" ? 1 :
+				Nullable.Compare(x.SignUpDate, y.SignUpDate)
 			);
 
 			// A single generator serves account, FTP and subscription names, so names stay unique

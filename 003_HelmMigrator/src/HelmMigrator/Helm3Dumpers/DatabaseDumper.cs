@@ -185,23 +185,26 @@ namespace HelmMigrator.Helm3Dumpers
 				QuoteArgument(filePath.Replace('\\', IOPath.DirectorySeparatorChar)), QuoteArgument(db.Name));
 
 			Diagnostics.Process dumper = new Diagnostics.Process();
-			ProcessStartInfo si = dumper.StartInfo;
-			si.FileName = mysqlPath;
-			si.Arguments = process_args;
-			si.RedirectStandardError = true;
-			si.UseShellExecute = false;
-			si.CreateNoWindow = true;
-
-			dumper.Start();
-
-			// Stderr is read fully before WaitForExit; waiting first could deadlock once the pipe
-			// buffer fills.
-			string error = dumper.StandardError.ReadToEnd();
-			dumper.WaitForExit();
-			if (dumper.ExitCode != 0)
+			using (dumper)
 			{
-				error += string.Format(" RETURN CODE {0}", dumper.ExitCode);
-				throw new Exception(error);
+				ProcessStartInfo si = dumper.StartInfo;
+				si.FileName = mysqlPath;
+				si.Arguments = process_args;
+				si.RedirectStandardError = true;
+				si.UseShellExecute = false;
+				si.CreateNoWindow = true;
+
+				dumper.Start();
+
+				// Stderr is read fully before WaitForExit; waiting first could deadlock once the pipe
+				// buffer fills.
+				string error = dumper.StandardError.ReadToEnd();
+				dumper.WaitForExit();
+				if (dumper.ExitCode != 0)
+				{
+					error += string.Format(" RETURN CODE {0}", dumper.ExitCode);
+					throw new Exception(error);
+				}
 			}
 		}
 
@@ -256,7 +259,7 @@ namespace HelmMigrator.Helm3Dumpers
 				UserID = user ?? string.Empty,
 				Password = password ?? string.Empty,
 				DataSource = db.ServerName ?? string.Empty,
-				IntegratedSecurity = true,
+				IntegratedSecurity = false,
 				InitialCatalog = db.Name ?? string.Empty,
 				ConnectTimeout = 30
 			};
@@ -323,7 +326,7 @@ namespace HelmMigrator.Helm3Dumpers
 
 			return new Cid
 			{
-				type = new CidTypeEntity(CidType.mysql),
+				type = new CidTypeEntity(dbTypeMapping[db.Interface] == DatabaseType.mssql ? CidType.mssql : CidType.mysql),
 				ContentFile = new List<ContentFile>
 				{
 					new ContentFile

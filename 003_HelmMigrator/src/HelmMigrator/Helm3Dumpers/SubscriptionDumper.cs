@@ -869,7 +869,7 @@ namespace HelmMigrator.Helm3Dumpers
 					int interval = int.Parse(token.Substring(2));
 					for (int i = min; i <= max; i++)
 					{
-						if (i % interval == 0)
+						if ((i - min) % interval == 0)
 						{
 							numbers.Add(i);
 						}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace HelmMigrator.Helm3Dumpers
 {
@@ -29,7 +30,7 @@ namespace HelmMigrator.Helm3Dumpers
 		{
 			this.suffixFormat = suffixFormat;
 			MaxLength = maxLength;
-			this.names = new Set<string>(names);
+			this.names = new Set<string>(names.Select(name => name.ToLower()));
 		}
 
 		public UniqueNamesGenerator(int maxLength, IEnumerable<string> names)

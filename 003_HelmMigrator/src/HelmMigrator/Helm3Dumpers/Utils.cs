@@ -139,8 +139,8 @@ namespace HelmMigrator.Helm3Dumpers
 			// Dump city
 			if (IsValidLength(user.Town, 50))
 			{
-				// A one-letter city gets a note in sb but is not exported.
-				if (user.Town.Length < 2)
+				// A one-letter city gets a note in sb but is not exported; an empty one is left out.
+				if (!String.IsNullOrEmpty(user.Town) && user.Town.Length < 2)
 				{
 					sb.AppendFormat("City name '{0}' cannot be shorter than 2 characters", user.Town);
 				}
@@ -550,18 +550,29 @@ namespace HelmMigrator.Helm3Dumpers
 
 			uint exitCode = uint.MaxValue;
 			ManualResetEvent mre = new ManualResetEvent(false);
+			// Exit codes of the processes that stop before Create has returned the ID.
+			Dictionary<uint, uint> earlyStops = new Dictionary<uint, uint>();
 
 			// The watcher starts before the process is created, so a very short process cannot end
 			// before its stop event is watched for.
 			WqlEventQuery query = new WqlEventQuery("Win32_ProcessStopTrace");
+			using (mre)
 			using (ManagementEventWatcher watcher = new ManagementEventWatcher(scope, query))
 			{
 				uint processId = uint.MaxValue;
 
-				// Until processId is assigned after Create, it holds uint.MaxValue, so no events
-				// match before that point.
+				// Until processId is assigned after Create, it holds uint.MaxValue: the stops seen
+				// before that point are kept, and the one of the process is taken once its ID is known.
 				watcher.EventArrived += delegate(object sender, EventArrivedEventArgs args)
 				{
+					lock (earlyStops)
+					{
+						if (processId == uint.MaxValue)
+						{
+							earlyStops[(uint)args.NewEvent.Properties["ProcessId"].Value] = (uint)args.NewEvent.Properties["ExitStatus"].Value;
+							return;
+						}
+					}
 					if ((uint)args.NewEvent.Properties["ProcessId"].Value == processId)
 					{
 						exitCode = (uint)args.NewEvent.Properties["ExitStatus"].Value;
@@ -582,7 +593,12 @@ namespace HelmMigrator.Helm3Dumpers
 				if (status != 0)
 					throw new Exception(String.Format("Can't start following command on {0}, code={1}: {2}", server, status, command));
 
-				processId = (uint)outParams["processId"];
+				lock (earlyStops)
+				{
+					processId = (uint)outParams["processId"];
+					if (earlyStops.TryGetValue(processId, out exitCode))
+						mre.Set();
+				}
 				Logger.Debug(String.Format("Remote process ID: {0}", processId));
 
 				Logger.Debug("Wait for process to terminate");

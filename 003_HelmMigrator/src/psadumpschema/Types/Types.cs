@@ -84,7 +84,7 @@ namespace psadumpschema.Types
 		public int Value { get; set; }
 	}
 
-	public enum CidType { PlainCid, ShareableCid, custom, dataContentVDir, mysql }
+	public enum CidType { PlainCid, ShareableCid, custom, dataContentVDir, mysql, mssql }
 	public enum DatabaseType { mysql, mssql }
 	public enum DisabledByName { SubscriptionSuspendedByAdmin }
 	public enum DnsRecType { A, CNAME, MX, NS, TXT }
