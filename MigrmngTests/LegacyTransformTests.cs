@@ -19,10 +19,10 @@ namespace MigrmngTests
 	{
 		const string c_format = "{944A0D9D-3A02-41d3-8DE8-15F9839A4CD7}";
 		const string c_nextFormat = "{34DF212F-46BB-4ac1-B562-3522B9E9EE03}";
-		// The legacy dump and quick info: clients by login, each with its domains by display name.
+		// The legacy dump and quick info: clients by login with their names, each with its domains by display name.
 		const string c_legacy = "<psa-dump version=\"8.6\"><clients>"
-			+ "<client login=\"alice\"><domain displayName=\"a.example\"><hosting ip=\"10.0.0.1\" /></domain><domain displayName=\"b.example\" /></client>"
-			+ "<client login=\"bob\"><domain displayName=\"c.example\" /></client>"
+			+ "<client login=\"alice\"><name>Alice Smith</name><domain displayName=\"a.example\"><hosting ip=\"10.0.0.1\" /></domain><domain displayName=\"b.example\" /></client>"
+			+ "<client login=\"bob\"><name>Bob Jones</name><domain displayName=\"c.example\" /></client>"
 			+ "</clients></psa-dump>";
 		const string c_selection = "<migration-objects-list><client><name>alice</name></client><domain><name>a.example</name></domain></migration-objects-list>";
 
@@ -72,6 +72,8 @@ namespace MigrmngTests
 			doc.Load(result);
 			Assert.Equal("12.5", doc.DocumentElement.GetAttribute("dump-version"));
 			Assert.Equal(new[] { "alice" }, values(doc, "//client/@login"));
+			Assert.Equal(new[] { "Alice Smith" }, values(doc, "//client/name/text()"));
+			Assert.DoesNotContain("Bob", doc.OuterXml);
 			Assert.Equal(new[] { "a.example" }, values(doc, "//domain/@displayName"));
 			Assert.Equal(new[] { "10.0.0.1" }, values(doc, "//domain/hosting/@ip"));
 		}

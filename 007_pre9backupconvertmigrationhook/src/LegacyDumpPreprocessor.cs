@@ -133,8 +133,10 @@ namespace pre9_backup_convert_migration_hook
                             case c_clientsXmlElementName:
                                 break;
 
+                            // a name element is kept or skipped as any other element,
+                            // so that its end tag below closes it
                             case c_nameXmlElementName:
-                                break;
+                                goto default;
 
                             case c_clientXmlElementName:
                                 if (!m_selectedClients.Contains(
@@ -233,6 +235,10 @@ namespace pre9_backup_convert_migration_hook
                         break;
 
                     case XmlNodeType.Text:
+                        // the text of a skipped client is not written either
+                        if (opElementIsSelected == true)
+                            break;
+
                         xmlWriter.WriteString(xmlReader.Value);
                         break;
                 }

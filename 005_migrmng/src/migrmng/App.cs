@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Xml;
 using ForeignMigratorCore;
@@ -699,7 +700,8 @@ namespace migrmng
 			
 			// Each panel entry is kept only if it has an id attribute and that id resolves to a
 			// local platform; all others are removed from the returned XML.
-			XmlNodeList panels = xmlHostInfoDoc.SelectNodes("//scout-result/panel-detection/panel");
+			// A copy of the list, since removing a node stops the enumeration of a selection.
+			List<XmlNode> panels = new List<XmlNode>(xmlHostInfoDoc.SelectNodes("//scout-result/panel-detection/panel").Cast<XmlNode>());
 			foreach (XmlNode panelNode in panels)
 			{
 				string panelID = null;

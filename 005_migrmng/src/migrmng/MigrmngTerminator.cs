@@ -30,6 +30,10 @@ namespace migrmng
 						catch (InvalidOperationException)
 						{
 						}
+						catch (System.ComponentModel.Win32Exception)
+						{
+							// A process that may not be ended (access denied) is left; the others are still ended.
+						}
 					}
 				}
 			}
