@@ -722,11 +722,9 @@ namespace CyteVo {
         }
 
         private void getUsedTomcatScripting(Dictionary<string, CapabilityInfo> domainsResourceUsage) {
-            string sqlTomcat = getUsedTomcatScriptingQuery();
-            using(IPSARecordset resourceRS = Psafactory.psa.db.query(sqlTomcat)) {
+            using(IPSARecordset resourceRS = Psafactory.psa.db.query(getUsedTomcatScriptingQuery())) {
                 while (resourceRS.next()) {
-                    CapabilityInfo resourceUsage = getDomainResourceUsage(domainsResourceUsage, resourceRS[0]);
-                    resourceUsage.AddComponent("tomcat", "true");
+                    getDomainResourceUsage(domainsResourceUsage, resourceRS[0]).AddComponent("tomcat", "true");
                 }
             }
         }

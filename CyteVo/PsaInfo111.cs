@@ -22,8 +22,7 @@ namespace CyteVo
             if (String.Compare(rs.getItemByName("ssl"), bool.TrueString, StringComparison.OrdinalIgnoreCase) == 0 &&
                 rs.getItemByName("certificate_id") != "0")
             {
-                CapabilityInfo resourceUsage = getDomainResourceUsage(domainsResourceUsage, rs[0]);
-                resourceUsage.AddComponent("sni", "true", rs.getItemByName("is_addon") == "1");
+                getDomainResourceUsage(domainsResourceUsage, rs[0]).AddComponent("sni", "true", rs.getItemByName("is_addon") == "1");
             }
         }
 
