@@ -183,11 +183,11 @@ namespace CrossSysAgentSup
                 {
                 case ConnectionParameters.TransportType.WindowsNetworking:
                     // Throw exception for catching if bad credentials
-                    using (RemoteWinConnection connWMI = new RemoteWinConnection())
+                    using (RemoteWinConnection winConnection = new RemoteWinConnection())
                     {
                         try
                         {
-                            connWMI.ConnectToNetworkResource(
+                            winConnection.ConnectToNetworkResource(
                                     connParams.m_HostName,
                                     connParams.m_AdminLogin,
                                     Psafactory.psa.DecryptPassword(connParams.m_AdminPassword),
