@@ -95,9 +95,8 @@ namespace CrossSysAgentSup
                 }
             }
 
-            string format = "{0}/{1}";
             string host = m_fsSettings.Uri.ToString().TrimEnd('/');
-            string src = String.Format(format, host, remotePath.TrimEnd('/'));
+            string src = String.Format("{0}/{1}", host, remotePath.TrimEnd('/'));
             Logger.Debug(String.Format("Downloading '{0}'->'{1}'", src, localPath));
             
             File.Create(localPath).Dispose();
@@ -118,8 +117,7 @@ namespace CrossSysAgentSup
 
                         wc.DownloadFileAsync(new Uri(src), localPath);
 
-                        bool force = m_waitObject.WaitOne(timeout);
-                        if (!force)
+                        if (!m_waitObject.WaitOne(timeout))
                         {
                             // The cancelled download completes with an error; its callback is waited for,
                             // so that the error is seen below.
