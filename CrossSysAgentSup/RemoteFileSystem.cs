@@ -15,8 +15,7 @@ namespace CrossSysAgentSup
 
         public static FileSystemSettings GetFileSystemSettings(ConnectionParameters connParams, string path)
         {
-            IRemoteFileSystemProvider rfsp = getRemoteFileSystemProvider(connParams);
-            return rfsp.CreateFileSystem(new FileSystemCreationArgs(connParams, path));
+            return getRemoteFileSystemProvider(connParams).CreateFileSystem(new FileSystemCreationArgs(connParams, path));
         }
 
         public static IRemoteFileSystem GetRemoteFileSystem(ConnectionParameters connParams,

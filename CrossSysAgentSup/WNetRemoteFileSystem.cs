@@ -82,8 +82,7 @@ namespace CrossSysAgentSup
             // The size is read from the local copy once File.Copy returns, so the monitor records
             // the bytes actually written. If the copy throws, the monitor is left started with no
             // byte count.
-            var fInfo = new FileInfo(localPath);
-            m_downloadSpeedMonitor.BytesReceived = fInfo.Length;
+            m_downloadSpeedMonitor.BytesReceived = new FileInfo(localPath).Length;
 
             Logger.Info(string.Format("WNetRemoteFileSystem::DownloadFile successfully finished. File size: {0}, elapsed time: {1} sec",
                                            m_downloadSpeedMonitor.BytesReceived, m_downloadSpeedMonitor.TotalSeconds));
