@@ -230,7 +230,7 @@ namespace HelmMigrator.Helm3Dumpers
 
 			// A single generator serves account, FTP and subscription names, so names stay unique
 			// across all three kinds.
-			var accountNameGenerator = new UniqueNamesGenerator(15, new[] { "ADMIN", "local" });
+			var accountNameGenerator = new UniqueNamesGenerator(Const.MaximumAccountNameLength, new[] { "ADMIN", "local" });
 			foreach (CUser user in users)
 			{
 				// Leading '.', '_' and '-' are dropped; a name made only of these characters
@@ -298,7 +298,7 @@ namespace HelmMigrator.Helm3Dumpers
 
 		private static void GeneratePackageDomainNames(AdminContext context)
 		{
-			UniqueNamesGenerator domainNameGenerator = new UniqueNamesGenerator("-{0}", 63);
+			UniqueNamesGenerator domainNameGenerator = new UniqueNamesGenerator("-{0}", Const.MaxDomainComponentLength);
 
 			List<CPackage> packages = new List<CPackage>(CPackage.Search());
 			packages.Sort((x, y) => x.Id.CompareTo(y.Id));
@@ -317,8 +317,8 @@ namespace HelmMigrator.Helm3Dumpers
 
 		private static void GenerateDatabaseUserNames(AdminContext context)
 		{
-			UniqueNamesGenerator msUserNameGenerator = new UniqueNamesGenerator("-{0}", 128);
-			UniqueNamesGenerator myUserNameGenerator = new UniqueNamesGenerator("-{0}", 16);
+			UniqueNamesGenerator msUserNameGenerator = new UniqueNamesGenerator("-{0}", Const.MaxMssqlUserNameLength);
+			UniqueNamesGenerator myUserNameGenerator = new UniqueNamesGenerator("-{0}", Const.MaxMysqlUserNameLength);
 
 			List<CDatabaseUser> users = new List<CDatabaseUser>(CDatabaseUser.Search());
 			users.Sort((x, y) => x.Id.CompareTo(y.Id));

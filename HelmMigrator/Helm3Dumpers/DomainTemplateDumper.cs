@@ -573,8 +573,8 @@ namespace HelmMigrator.Helm3Dumpers
       }
       return new List<TemplateItem>()
       {
-        Utils.CreateTemplateItem(TemplateItemName.limits_disk_space, limits[Helm3.LimitName.MaxDiskspaceMB] * 1024 * 1024),
-        Utils.CreateTemplateItem(TemplateItemName.limits_transfer, limits[Helm3.LimitName.MaxBandwidthMB] * 1024 * 1024),
+        Utils.CreateTemplateItem(TemplateItemName.limits_disk_space, limits[Helm3.LimitName.MaxDiskspaceMB] * Const.MB),
+        Utils.CreateTemplateItem(TemplateItemName.limits_transfer, limits[Helm3.LimitName.MaxBandwidthMB] * Const.MB),
         Utils.CreateTemplateItem(TemplateItemName.subscriptions_subdomains, maxDomains),
         Utils.CreateTemplateItem(TemplateItemName.enable_modify_subdomains, limits[Helm3.LimitName.MaxDomains] != 0),
         Utils.CreateTemplateItem(TemplateItemName.domain_aliases, limits[Helm3.LimitName.MaxDomainAliases]),

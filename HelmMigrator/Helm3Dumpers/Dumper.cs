@@ -46,7 +46,7 @@ namespace HelmMigrator.Helm3Dumpers
             // Plan names get a " {0}" suffix to stay unique with no practical length limit; system
             // user names are kept to 15 characters.
             PlanNamesGenerator = new UniqueNamesGenerator(" {0}", int.MaxValue);
-            SysuserNamesGenerator = new UniqueNamesGenerator(15);
+            SysuserNamesGenerator = new UniqueNamesGenerator(Const.MaximumSysuserNameLength);
             AccountNames = new Dictionary<string, string>();
             SubscriptionUserNames = new Dictionary<long, string>();
             FtpUserNames = new Dictionary<int, string>();
