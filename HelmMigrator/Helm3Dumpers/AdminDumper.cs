@@ -135,10 +135,10 @@ namespace HelmMigrator.Helm3Dumpers
 				var services = CService.SearchByServer(server.Id, ServiceType.Web);
 				foreach (var service in services)
 				{
-					string cert = service.SSLDomain;
-					if (!String.IsNullOrEmpty(cert))
+					string sslDomain = service.SSLDomain;
+					if (!String.IsNullOrEmpty(sslDomain))
 					{
-						sslDomains.Add(cert);
+						sslDomains.Add(sslDomain);
 					}
 				}
 			}
