@@ -269,14 +269,13 @@ namespace HelmMigrator.Helm3Dumpers
     private static Template DumpPackageDomainAddon(ResellerContext context)
     {
       List<TemplateItem> templateItems = DumpAddonItems(new AddonLimits(Helm3.LimitName.MaxDomains.HelmName, 1), context);
-      Template addon = new Template("", TemplateType.domain)
+      return new Template("", TemplateType.domain)
       {
         name = PackageDomainAddonName,
         guid = GetPackageDomainAddonGuid(context),
         isAddon = new CBoolean(true),
         templateItem = templateItems,
       };
-      return addon;
     }
 
     private static void DumpAddons(List<Template> templates, ResellerContext context)
@@ -403,14 +402,13 @@ namespace HelmMigrator.Helm3Dumpers
       }
 
       string name = FeatureGroup.FormatQuantity(featureGroup.Name, quantity);
-      Template template = new Template("", TemplateType.domain)
+      return new Template("", TemplateType.domain)
       {
         name = name,
         guid = ObjectGuid.ToGuidString(context.AddonGuids.Tag, name),
         isAddon = new CBoolean(true),
         templateItem = templateItems,
       };
-      return template;
     }
 
     private static Template Dump(ResellerContext context, Helm3.CPlan helmPlan)
