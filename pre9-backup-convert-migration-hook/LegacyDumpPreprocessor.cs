@@ -117,7 +117,7 @@ namespace pre9_backup_convert_migration_hook
             // used store name of operating element and to
             // mark whether its start tag was written
             string opElementName = null; // null - not started yet or already closed
-            bool? opElementIsSelected = null;
+            bool? opElementIsSkipped = null;
 
             bool gotNextElement = false;
             while (gotNextElement || xmlReader.Read())
@@ -148,7 +148,7 @@ namespace pre9_backup_convert_migration_hook
                                         xmlWriter.WriteEndElement();
                                         opElementName = null;
                                     }
-                                    opElementIsSelected = true;
+                                    opElementIsSkipped = true;
                                     break;
                                 }
                                 // else - the client is selected, keep it
@@ -163,7 +163,7 @@ namespace pre9_backup_convert_migration_hook
                                     xmlWriter.WriteStartElement(opElementName);
                                 }
 
-                                opElementIsSelected = false;
+                                opElementIsSkipped = false;
                                 xmlWriter.WriteStartElement(xmlReader.Name);
                                 xmlWriter.WriteAttributes(xmlReader, false);
 
@@ -198,7 +198,7 @@ namespace pre9_backup_convert_migration_hook
                             default:
                                 // if this element belongs to a skipped client,
                                 // do not write it
-                                if (opElementIsSelected == true)
+                                if (opElementIsSkipped == true)
                                     break;
 
                                 xmlWriter.WriteStartElement(xmlReader.Name);
@@ -220,13 +220,13 @@ namespace pre9_backup_convert_migration_hook
                                     xmlWriter.WriteEndElement();
                                     opElementName = null;
                                 }
-                                opElementIsSelected = null;
+                                opElementIsSkipped = null;
                                 break;
 
                             default:
                                 // if this element belongs to a skipped client,
                                 // do not write it
-                                if (opElementIsSelected == true)
+                                if (opElementIsSkipped == true)
                                     break;
 
                                 xmlWriter.WriteEndElement();
@@ -236,7 +236,7 @@ namespace pre9_backup_convert_migration_hook
 
                     case XmlNodeType.Text:
                         // the text of a skipped client is not written either
-                        if (opElementIsSelected == true)
+                        if (opElementIsSkipped == true)
                             break;
 
                         xmlWriter.WriteString(xmlReader.Value);
