@@ -146,11 +146,10 @@ namespace LegacyPfWTransformer
 		{
 			// The converter always reads psaDump.zip from the native dump directory.
 			string psaDump = Path.Combine(desc.m_LocalNativeDumpDirectory, "psaDump.zip");
-			string commandLine = Transformer.c_converterArgumentsTemplate;
 			string output, erroutput;
 			int exitCode;
 			
-			commandLine = string.Format(commandLine,
+			string commandLine = string.Format(c_converterArgumentsTemplate,
 				psaDump,
 				desc.m_LocalTransformedDumpDirectory,
 				Path.Combine(MigratorConfig.PMMInstallDir, c_converterMigrationHookExecutableFilename),
@@ -213,8 +212,7 @@ namespace LegacyPfWTransformer
 								// be missing from the result.
 								xwr.Flush();
 								// Decodes as UTF-8 to match the writer's encoding set above.
-								string s = System.Text.Encoding.UTF8.GetString(ms.ToArray());
-								return s;
+								return System.Text.Encoding.UTF8.GetString(ms.ToArray());
 							}
 						}
 					}
