@@ -256,8 +256,8 @@ namespace migrmng
 					int timeout = defaultTimeout;
 					if (parser.Contains("--timeout") && !int.TryParse(parser["--timeout"], out timeout))
 						timeout = defaultTimeout;
-					long cpsInKilobyteFormat = getMigrationManager().GetDownloadSpeed(timeout);
-					ConsoleWriteUT8(cpsInKilobyteFormat.ToString());
+					long bytesPerSecond = getMigrationManager().GetDownloadSpeed(timeout);
+					ConsoleWriteUT8(bytesPerSecond.ToString());
 					break;
 
 				default:

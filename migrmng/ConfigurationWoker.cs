@@ -31,7 +31,7 @@ namespace migrmng
 				UriBuilder builder = new UriBuilder();
 				// Parsing as UInt16 rejects values outside 0..65535 or a missing setting, which
 				// lands in the catch and yields null.
-				builder.Port = (int)UInt16.Parse(ConfigurationManager.AppSettings[m_portSettingName]);
+				builder.Port = UInt16.Parse(ConfigurationManager.AppSettings[m_portSettingName]);
 				builder.Host = ConfigurationManager.AppSettings[m_hostSettingName] ?? builder.Host;
 				builder.Path = ConfigurationManager.AppSettings[m_objectUriSettingName];
 				builder.Scheme = ConfigurationManager.AppSettings[m_channelTypeSettingName];
