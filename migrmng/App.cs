@@ -107,8 +107,7 @@ namespace migrmng
 					try
 					{
                         MigratorStatusWorker.RegisterClientChannel(getStatusChannelIdFromSessionPath(parser));
-                        IMigratorStatusProducer statusProducer = MigratorStatusWorker.CreateStatusProducer();
-                        statusStr = statusProducer.GetStatusXml();
+                        statusStr = MigratorStatusWorker.CreateStatusProducer().GetStatusXml();
 
 					}
 					catch (MigratorException mex)
@@ -243,8 +242,7 @@ namespace migrmng
 					break;
 
 				case "--selectclient":
-					IMigratorCoreManager migrMng = getMigrationManager();
-					migrMng.SelectClient(parser["--selectclient"]);
+					getMigrationManager().SelectClient(parser["--selectclient"]);
 					break;
 
 				case "--set-migration-parameter":
@@ -673,15 +671,13 @@ namespace migrmng
 				MigratorConfigsManager.DeleteConfig(MigratorConfig.DumpName);
 			}
 
-			IMigratorCoreManager mng = getMigrationManager();
-			mng.DeployScout(connParams);
+			getMigrationManager().DeployScout(connParams);
 		}
 		
 		private 
 		static void removeScout(bool clearFiles)
 		{
-			IMigratorCoreManager mng = getMigrationManager();
-			mng.RemoveScout();
+			getMigrationManager().RemoveScout();
 
 			if (clearFiles)
 			{
@@ -692,8 +688,7 @@ namespace migrmng
 		private 
 		static string getHostInfo()
 		{
-			IMigratorCoreManager mng = getMigrationManager();
-			string xmlHostInfo = mng.GetHostInfo();
+			string xmlHostInfo = getMigrationManager().GetHostInfo();
 
 			XmlDocument xmlHostInfoDoc = new XmlDocument();
 			xmlHostInfoDoc.LoadXml(xmlHostInfo);
@@ -783,15 +778,13 @@ namespace migrmng
 		private static
 		string getAccountsXml()
 		{
-			IMigratorCoreManager mng = getMigrationManager();
-			return mng.GetAccounts();
+			return getMigrationManager().GetAccounts();
 		}
 
       private static
       string getIpMapXml()
       {
-          IMigratorCoreManager mng = getMigrationManager();
-          return mng.GetIPAddressesMap();
+          return getMigrationManager().GetIPAddressesMap();
       }
 
 		private 
@@ -808,8 +801,7 @@ namespace migrmng
 				value = value.Substring(1, value.Length - 2);
 			}
 
-			IMigratorCoreManager mng = getMigrationManager();
-			mng.SetMigrationParameter(parameterName, value);
+			getMigrationManager().SetMigrationParameter(parameterName, value);
 
 			return;
 		}
@@ -817,8 +809,7 @@ namespace migrmng
 		private 
 		static void doDownload(bool deleteDump)
 		{
-			IMigratorCoreManager mng = getMigrationManager();
-			mng.DownloadDump(deleteDump);
+			getMigrationManager().DownloadDump(deleteDump);
 		}
 
 		private 
@@ -828,8 +819,7 @@ namespace migrmng
 			// silently ignored.
 			try
 			{
-				System.Text.UTF8Encoding U8e = new System.Text.UTF8Encoding();
-				byte[] strbuf = U8e.GetBytes(str);
+				byte[] strbuf = new System.Text.UTF8Encoding().GetBytes(str);
 
 				using (System.IO.Stream stdout = Console.OpenStandardOutput())
 				{

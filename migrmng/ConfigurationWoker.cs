@@ -53,8 +53,7 @@ namespace migrmng
 		{
 			try
 			{
-				string s = ConfigurationManager.AppSettings["Transport"];
-				return (ConnectionParameters.TransportType) Enum.Parse(typeof(ConnectionParameters.TransportType), s, true);
+				return (ConnectionParameters.TransportType) Enum.Parse(typeof(ConnectionParameters.TransportType), ConfigurationManager.AppSettings["Transport"], true);
 			}
 			catch (Exception ex)
 			{

@@ -26,8 +26,7 @@ namespace migrmng
 		/// </summary>
 		static MMLocalization()
 		{
-			string directoryPath = MigratorConfig.LocaleDirectory;
-			m_translator = new NewTranslator(directoryPath, m_moduleName);
+			m_translator = new NewTranslator(MigratorConfig.LocaleDirectory, m_moduleName);
 		}
 
 		#endregion // Constructor

@@ -21,14 +21,12 @@ namespace ForeignMigratorCore
 
         public MigratorManagerState GetState()
         {
-            IMigratorStatusProducer migrStatusProducer = new MigrMng90();
-            return migrStatusProducer.GetState();
+            return new MigrMng90().GetState();
         }
 
         public string GetStatusXml()
         {
-            IMigratorStatusProducer migrStatusProducer = new MigrMng90();
-            return migrStatusProducer.GetStatusXml();
+            return new MigrMng90().GetStatusXml();
         }
 
         #endregion
