@@ -399,8 +399,7 @@ namespace PsaMigrMng90
 
 		public MigratorManagerState GetState()
 		{
-			XmlDocument doc = statusDocument();
-			return (MigratorManagerState)Enum.Parse(typeof(MigratorManagerState), doc.DocumentElement.GetAttribute("state"));
+			return (MigratorManagerState)Enum.Parse(typeof(MigratorManagerState), statusDocument().DocumentElement.GetAttribute("state"));
 		}
 
 		public string GetStatusXml()
