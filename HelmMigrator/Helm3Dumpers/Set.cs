@@ -75,12 +75,12 @@ namespace HelmMigrator.Helm3Dumpers
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return (IEnumerator)objects.Keys.GetEnumerator();
+			return objects.Keys.GetEnumerator();
 		}
 
 		IEnumerator<T> IEnumerable<T>.GetEnumerator()
 		{
-			return (IEnumerator<T>)objects.Keys.GetEnumerator();
+			return objects.Keys.GetEnumerator();
 		}
 
 		public T[] ToArray()
