@@ -111,9 +111,9 @@ namespace HelmMigrator.Helm3Dumpers
 			items.Add(Utils.CreateTemplateItem(TemplateItemName.service_preferences, true));
 			// Helm stores megabytes and the dump expects bytes, for example 500 MB becomes
 			// 524288000. The multiplier is long, so the product is computed in 64 bits.
-			items.Add(Utils.CreateTemplateItem(TemplateItemName.l_disk_space, limits[LimitName.MaxDiskspaceMB] * 1048576L));
+			items.Add(Utils.CreateTemplateItem(TemplateItemName.l_disk_space, limits[LimitName.MaxDiskspaceMB] * Const.MB));
 			items.Add(Utils.CreateTemplateItem(TemplateItemName.l_disk_spaceunlim, -1));
-			items.Add(Utils.CreateTemplateItem(TemplateItemName.l_bandwidth, limits[LimitName.MaxBandwidthMB] * 1048576L));
+			items.Add(Utils.CreateTemplateItem(TemplateItemName.l_bandwidth, limits[LimitName.MaxBandwidthMB] * Const.MB));
 			items.Add(Utils.CreateTemplateItem(TemplateItemName.l_bandwidthunlim, -1));
 			items.Add(Utils.CreateTemplateItem(TemplateItemName.l_domainsnum, limits[LimitName.MaxDomains]));
 			items.Add(Utils.CreateTemplateItem(TemplateItemName.service_aliases, true));

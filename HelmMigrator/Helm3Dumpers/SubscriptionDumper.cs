@@ -134,7 +134,7 @@ namespace HelmMigrator.Helm3Dumpers
 
 			// A fake main domain takes a domain slot, so a domain add-on is added whenever the
 			// package allows domains.
-			if (mainDomain.IsFake && (long)context.HelmPackage[LimitName.MaxDomains] != 0)
+			if (mainDomain.IsFake && context.HelmPackage[LimitName.MaxDomains] != 0)
 			{
 				plans.Add(new Plan("1", DomainTemplateDumper.GetPackageDomainAddonGuid(context.ResellerContext)) { is_addon = new Types.CBoolean(true) });
 			}
@@ -548,8 +548,8 @@ namespace HelmMigrator.Helm3Dumpers
 
 			return new Limit[]
 			{
-				new Limit(Types.LimitName.DiskSpace, (helmPackage[LimitName.MaxDiskspaceMB] * 1048576).ToString()),
-				new Limit(Types.LimitName.Bandwidth, (helmPackage[LimitName.MaxBandwidthMB] * 1048576).ToString()),
+				new Limit(Types.LimitName.DiskSpace, (helmPackage[LimitName.MaxDiskspaceMB] * Const.MB).ToString()),
+				new Limit(Types.LimitName.Bandwidth, (helmPackage[LimitName.MaxBandwidthMB] * Const.MB).ToString()),
 				new Limit(Types.LimitName.MaxDomains, maxDomains.ToString()),
 				new Limit(Types.LimitName.DomainAliases, helmPackage[LimitName.MaxDomainAliases].ToString()),
 				new Limit(Types.LimitName.ODBCDSN, helmPackage[LimitName.MaxODBCDSNs].ToString()),

@@ -509,7 +509,7 @@ namespace HelmMigrator.Helm3Dumpers
 		public static long ClampLimitValue(long value)
 		{
 			// Example: 5000000000 becomes 999999999. Negative values pass through unchanged.
-			return Math.Min(value, 999999999);
+			return Math.Min(value, Const.MaximumLimitValue);
 		}
 		
 		/// <summary>
