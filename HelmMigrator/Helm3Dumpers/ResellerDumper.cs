@@ -38,7 +38,7 @@ namespace HelmMigrator.Helm3Dumpers
             string resellerGuid = context.AdminContext.AccountGuids.Add(helmReseller.AccountName);
             string resellerLogin = context.AdminContext.AccountNames[helmReseller.AccountName];
 
-            string resellerPassword, passwordIssueDescription;
+            string accountDetailsIssueDescription, passwordIssueDescription;
             string dumpedPassword = Utils.TransformPassword(
                 resellerLogin, helmReseller.AccountPassword,
                 out passwordIssueDescription
@@ -63,7 +63,7 @@ namespace HelmMigrator.Helm3Dumpers
                 },
                 preferences = new ResellerPreferences()
                 {
-                    pinfo = Utils.DumpAccountDetails(helmReseller, out resellerPassword),
+                    pinfo = Utils.DumpAccountDetails(helmReseller, out accountDetailsIssueDescription),
                     subscription = DumpSubscription(context),
                     domainTemplate = DomainTemplateDumper.Dump(context)
                 }
@@ -71,11 +71,11 @@ namespace HelmMigrator.Helm3Dumpers
 
             // The out value here carries an issue description for changed account details, not a
             // password, and is reported only when non-empty.
-            if (!string.IsNullOrEmpty(resellerPassword))
+            if (!string.IsNullOrEmpty(accountDetailsIssueDescription))
             {
                 context.Report.AddIssue(new Issue("account-details-changed", IssueSeverity.Warning,
                                                   "Account details doesn't satisfy to Plesk requirements.",
-                                                  resellerPassword));
+                                                  accountDetailsIssueDescription));
             }
 
             // The reseller path must be registered before clients are dumped, because client file

@@ -17,16 +17,16 @@ namespace HelmMigrator.Helm3Dumpers
 			if (servers.Count > 1) {
 				CheckCurrentIdentity(context);
 			}
-			Server obj = new Server();
-			obj.accountTemplates = new AccountTemplates();
-			obj.accountTemplates.resellerTemplate = DumpResellerTemplates(context);
+			Server server = new Server();
+			server.accountTemplates = new AccountTemplates();
+			server.accountTemplates.resellerTemplate = DumpResellerTemplates(context);
 			// DNS settings are dumped only for a server-level run. Reseller templates are always
 			// dumped.
 			if (context.IsDumpingServer) {
-				obj.dnsSettings = DnsSettingsDumper.Dump();
+				server.dnsSettings = DnsSettingsDumper.Dump();
 			}
-			fsCreator.RegistryServerObjectPath(obj, String.Empty);
-			return obj;
+			fsCreator.RegistryServerObjectPath(server, String.Empty);
+			return server;
 		}
 
 		private static Template[] DumpResellerTemplates(AdminContext context) {

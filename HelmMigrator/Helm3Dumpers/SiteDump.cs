@@ -9,10 +9,10 @@ namespace HelmMigrator.Helm3Dumpers
         /// <summary>
         /// The domain name is passed to the base context as this site's name.
         /// </summary>
-        public SiteContext(SubscriptionContext domainContext, CDomain domain)
-            : base(domainContext, domain.Name)
+        public SiteContext(SubscriptionContext subscriptionContext, CDomain domain)
+            : base(subscriptionContext, domain.Name)
         {
-            this.SubscriptionContext = domainContext;
+            this.SubscriptionContext = subscriptionContext;
             this.HelmDomain = domain;
         }
 

@@ -23,21 +23,21 @@ namespace HelmMigrator.Helm3Dumpers
 				CheckIp(context);
 				CheckCustomErrorPages(context);
 			}
-			SiteDump helmSite = new SiteDump(context.HelmDomain);
-			helmSite.Databases = DatabaseDumper.DumpDatabases(context, context.HelmDomain);
-			helmSite.FtpUsers = DumpFtpUsers(context);
-			helmSite.Hosting = DumpSiteHosting(context);
-			helmSite.DnsZone = DumpDnsZone(context);
-			helmSite.Aliases = DumpAliases(context);
-			helmSite.OdbcDsns = DumpOdbcDsns(context);
+			SiteDump siteDump = new SiteDump(context.HelmDomain);
+			siteDump.Databases = DatabaseDumper.DumpDatabases(context, context.HelmDomain);
+			siteDump.FtpUsers = DumpFtpUsers(context);
+			siteDump.Hosting = DumpSiteHosting(context);
+			siteDump.DnsZone = DumpDnsZone(context);
+			siteDump.Aliases = DumpAliases(context);
+			siteDump.OdbcDsns = DumpOdbcDsns(context);
 
 			// Mail is left unset unless mail dumping was requested for the whole run.
 			if (context.AdminContext.IsDumpingMail)
 			{
-				DumpMail(context, helmSite);
+				DumpMail(context, siteDump);
 			}
 
-			return helmSite;
+			return siteDump;
 		}
 
         public static SiteDump DumpFake(SubscriptionContext context)
@@ -339,7 +339,7 @@ namespace HelmMigrator.Helm3Dumpers
                 string passwordChangeReason;
                 // The same name is passed in here that the account will get, so the password is
                 // checked against the new name.
-                string passwordHash = Utils.TransformPassword(userName, helmAccount.Password, out passwordChangeReason);
+                string password = Utils.TransformPassword(userName, helmAccount.Password, out passwordChangeReason);
                 if (passwordChangeReason != null)
                 {
                     context.Report.AddIssue(new Issue("ftp-password-changed", IssueSeverity.Warning,
@@ -356,7 +356,7 @@ namespace HelmMigrator.Helm3Dumpers
 					{
 						name = userName,
 						home = accountPath,
-						password = Utils.DumpPlainPassword(passwordHash)
+						password = Utils.DumpPlainPassword(password)
 					}
                 };
 				users.Add(ftpUser);

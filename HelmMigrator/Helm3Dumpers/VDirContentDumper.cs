@@ -265,12 +265,12 @@ namespace HelmMigrator.Helm3Dumpers
 			for (; pathIndex != pathParts.Length; ++pathIndex)
 			{
 				string pathPart = pathParts[pathIndex];
-				string index = VDir.AppendToPath(currentPath, pathPart);
-				if (!vdirMap.ContainsKey(index))
+				string nextPath = VDir.AppendToPath(currentPath, pathPart);
+				if (!vdirMap.ContainsKey(nextPath))
 				{
 					break;
 				}
-				currentPath = index;
+				currentPath = nextPath;
 			}
 			for (; pathIndex != pathParts.Length; ++pathIndex)
 			{
