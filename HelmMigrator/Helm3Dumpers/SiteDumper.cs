@@ -152,7 +152,7 @@ namespace HelmMigrator.Helm3Dumpers
 				}
 				else
 				{
-					PhysicalHosting helmHosting = new PhysicalHosting
+					return new PhysicalHosting
 					{
 						Root = MapWwwRoot(context.HelmDomain).Replace('\\', '/'),
 						Content = DumpContent(context),
@@ -162,14 +162,13 @@ namespace HelmMigrator.Helm3Dumpers
 						IsSslEnabled = context.HelmDomain.IsSslEnabled,
 						ProtectedDirs = DumpProtectedDirs(context)
 					};
-					return helmHosting;
 				}
 			}
 			else if (package.FTPEnabled)
 			{
 				// An FTP-only package still gets a physical hosting with the usual root, but with
 				// no content and SSL off, so FTP home paths have somewhere to point.
-				PhysicalHosting helmHosting = new PhysicalHosting
+				return new PhysicalHosting
 				{
 					Root = MapWwwRoot(context.HelmDomain).Replace('\\', '/'),
 					Content = new List<Cid>(),
@@ -177,7 +176,6 @@ namespace HelmMigrator.Helm3Dumpers
 					MimeTypes = new List<MimeType>(),
 					IsSslEnabled = false
 				};
-				return helmHosting;
 			}
 			else {
 				return null;
@@ -527,7 +525,7 @@ namespace HelmMigrator.Helm3Dumpers
 		{
 			Helm3.CDomain domain = context.HelmDomain;
 
-			Scripting scripting = new Scripting
+			return new Scripting
 			{
 				asp_dot_net = new CBoolean(domain.IsAspNetEnabled || domain.IsAspNet2Enabled),
 				managed_runtime_version = domain.IsAspNet2Enabled ? "2.0" : "1.1",
@@ -543,9 +541,6 @@ namespace HelmMigrator.Helm3Dumpers
 				ssi_html = new CBoolean(false),
 				miva = new CBoolean(false)
 			};
-
-
-			return scripting;
 		}
 
 		private static Scripting DumpSubdomainScripting(SiteContext context)

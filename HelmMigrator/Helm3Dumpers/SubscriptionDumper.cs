@@ -708,7 +708,7 @@ namespace HelmMigrator.Helm3Dumpers
 
 				// Every field is reset to "*" so the stamp below is still complete, and the task
 				// is disabled so it cannot run on that every-minute schedule.
-				string star = minutes = hours = days = daysOfWeek = months = "*";
+				minutes = hours = days = daysOfWeek = months = "*";
 				taskNode.SetAttribute("enable", "no");
 			}
 

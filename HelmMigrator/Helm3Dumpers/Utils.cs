@@ -527,8 +527,7 @@ namespace HelmMigrator.Helm3Dumpers
 			char driveLetter = path[0];
 			string rest = path.Substring(3);
 
-			string uncPath = string.Format(@"\\{0}\{1}$\{2}", serverName, driveLetter, rest);
-			return uncPath;
+			return string.Format(@"\\{0}\{1}$\{2}", serverName, driveLetter, rest);
 		}
 
 		/// <summary>
@@ -687,7 +686,7 @@ namespace HelmMigrator.Helm3Dumpers
 				foreach (Char c in password)
 				{
 					// Character range is restricted to 0..127, single quote also restricted
-					if ((int)c <= 127 && c != '\'' && c != ' ')
+					if (c <= 127 && c != '\'' && c != ' ')
 						tp.Append(c);
 					else
 						tp.Append('_');
