@@ -436,7 +436,7 @@ namespace HelmMigrator.Helm3Dumpers
             }
 
 
-            // A.1 CNAME and A records should not coexist (we must migrate only CNAME)
+            // CNAME and A records should not coexist (we must migrate only CNAME)
             foreach(var aRecord in dnsRecords.FindAll(r => r.type.Value == DnsRecType.A))
             {
                 if (dnsRecords.Exists(
@@ -454,7 +454,7 @@ namespace HelmMigrator.Helm3Dumpers
                 }
             }
 
-            // A.2 CNAME record for the zone itself should not coexist with other records (we must migrate only the other records)
+            // CNAME record for the zone itself should not coexist with other records (we must migrate only the other records)
             foreach (var cnameRecord in dnsRecords.FindAll(r => r.type.Value == DnsRecType.CNAME))
             {
                 // Unlike the A/CNAME check above, this comparison is ordinal and case-sensitive.
