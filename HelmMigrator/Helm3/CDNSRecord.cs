@@ -14,7 +14,7 @@ namespace Helm3 {
     /// The record id is left unset with -777745684, so every record of the domain is returned.
     /// </summary>
     public static IList<CDNSRecord> SearchByDomain(int domainId) {
-      var parameters = new object[] {-777745684, domainId};
+      var parameters = new object[] {Utils.InvalidId, domainId};
       return Utils.LoadObjects("HELM.CDNS", "SearchEx", parameters,
         rs => {
           var record = new CDNSRecord {

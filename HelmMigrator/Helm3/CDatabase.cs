@@ -18,19 +18,19 @@ namespace Helm3 {
     /// unset.
     /// </summary>
     public static CDatabase Get(int databaseId) {
-      return Utils.SingleElement(DoSearch(databaseId, -777745684, (Interface) (-777745684)), string.Format("Database with Id {0} not found", databaseId), string.Format("Multiple databases with Id {0} found", databaseId));
+      return Utils.SingleElement(DoSearch(databaseId, Utils.InvalidId, (Interface) Utils.InvalidId), string.Format("Database with Id {0} not found", databaseId), string.Format("Multiple databases with Id {0} found", databaseId));
     }
 
     public static IList<CDatabase> SearchByDomain(int domainId) {
       // Filters on domain only, since the database id and type are both passed as -777745684.
-      return DoSearch(-777745684, domainId, (Interface) (-777745684));
+      return DoSearch(Utils.InvalidId, domainId, (Interface) Utils.InvalidId);
     }
 
     /// <summary>
     /// Unlike Get, this returns null when nothing matches, but it still throws on duplicate ids.
     /// </summary>
     public static CDatabase Search(int databaseId) {
-      IList<CDatabase> list = DoSearch(databaseId, -777745684, (Interface) (-777745684));
+      IList<CDatabase> list = DoSearch(databaseId, Utils.InvalidId, (Interface) Utils.InvalidId);
       if (list.Count > 1) throw new Exception(string.Format(@"Multiple databases with Id {0} found", databaseId));
       if (list.Count == 0) return null;
       return list[0];

@@ -13,12 +13,12 @@ namespace Helm3 {
     /// every database.
     /// </summary>
     public static IList<CDatabaseUser> Search() {
-      return SearchByDatabase(-777745684);
+      return SearchByDatabase(Utils.InvalidId);
     }
 
     public static IList<CDatabaseUser> SearchByDatabase(int databaseId) {
       // The first slot, the user id, is always left unset, so this searches by database only.
-      var parameters = new object[] {-777745684, databaseId};
+      var parameters = new object[] {Utils.InvalidId, databaseId};
       return Utils.LoadObjects("HELM.CDatabaseUser", "SearchDatabaseUserEx", parameters,
                           rs => new CDatabaseUser {
                           	Id = (int) Utils.GetNonNullRsField(rs, "DataBaseUserId"),

@@ -20,10 +20,10 @@ namespace Helm3
 			// and ServiceId, and the caller's logType goes last.
 			object[] arg = new object[6] {
 											 domainId,
-											 -777745684, // LogType
-											 "!$%NULL%$!", // start date
-											 "!$%NULL%$!", // end date
-											 -777745684, // ServiceId
+											 Utils.InvalidId, // LogType
+											 Utils.NullString, // start date
+											 Utils.NullString, // end date
+											 Utils.InvalidId, // ServiceId
 											 logType};
 			// The COM result is cast straight to decimal, so a result of any other boxed type
 			// throws InvalidCastException.

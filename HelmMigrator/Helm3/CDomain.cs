@@ -78,13 +78,13 @@ namespace Helm3 {
     }
 
     public static IList<CDomain> Search() {
-      return SearchByPackage(-777745684);
+      return SearchByPackage(Utils.InvalidId);
     }
 
     public static IList<CDomain> SearchByPackage(int packageId) {
       // "!$%NULL%$!" is passed for string filters left unset, and -777745684 for int filters left
       // unset; the package id goes in the last position.
-      var parameters = new object[] {-777745684, "!$%NULL%$!", "!$%NULL%$!", "!$%NULL%$!", packageId};
+      var parameters = new object[] {Utils.InvalidId, Utils.NullString, Utils.NullString, Utils.NullString, packageId};
       return Utils.LoadObjects("HELM.CDomain", "SearchEx", parameters,
         rs => new CDomain {
           Id = (int) Utils.GetNonNullRsField(rs, "DomainId"),

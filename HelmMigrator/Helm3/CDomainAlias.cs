@@ -7,7 +7,7 @@ namespace Helm3 {
 
     public static IList<CDomainAlias> SearchByDomain(int domainId) {
       // Only the domain filter is set; the alias id and name are passed as their unset values.
-      var parameters = new object[] {-777745684, domainId, "!$%NULL%$!"};
+      var parameters = new object[] {Utils.InvalidId, domainId, Utils.NullString};
       return Utils.LoadObjects("HELM.CDomainAlias", "SearchEx", parameters,
                     rs => new CDomainAlias {
                                                Id = (int) Utils.GetNonNullRsField(rs, "DomainAliasId"),

@@ -26,13 +26,13 @@ namespace Helm3 {
     }
 
     public static IList<CExtraFeature> Search() {
-      return DoSearch(-777745684);
+      return DoSearch(Utils.InvalidId);
     }
 
     private static IList<CExtraFeature> DoSearch(int planId) {
       // The feature id and name are unset; the final false is passed through as the fourth search
       // argument.
-      var parameters = new object[] {-777745684, planId, "!$%NULL%$!", false};
+      var parameters = new object[] {Utils.InvalidId, planId, Utils.NullString, false};
       return Utils.LoadObjects("HELM.CExtraFeature", "SearchEx", parameters,
                     rs => Create(rs));
     }

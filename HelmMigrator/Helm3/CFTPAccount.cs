@@ -13,7 +13,7 @@ namespace Helm3 {
 
     public static IList<CFTPAccount> Search() {
       // Passing -777745684 as the domain id returns FTP accounts of all domains.
-      return DoSearch(-777745684);
+      return DoSearch(Utils.InvalidId);
     }
 
     public static IList<CFTPAccount> SearchByDomain(int domainId) {
@@ -23,7 +23,7 @@ namespace Helm3 {
     private static IList<CFTPAccount> DoSearch(int domainId) {
       // The order is account id, domain id, user name, and a final int filter, with only the
       // domain id ever set.
-      var parameters = new object[] { -777745684, domainId, "!$%NULL%$!", -777745684 };
+      var parameters = new object[] { Utils.InvalidId, domainId, Utils.NullString, Utils.InvalidId };
       return Utils.LoadObjects("HELM.CFTP", "SearchEx", parameters,
         rs => new CFTPAccount {
           Id = (int) Utils.GetNonNullRsField(rs, "FTPAccountId"),

@@ -13,7 +13,7 @@ namespace Helm3 {
 
     public static IList<CGlobalDNSRecord> SearchByAccount(string accountName) {
       // Only the account filter is set; the record id and plan id are passed as -777745684.
-      var parameters = new object[] {-777745684, accountName, -777745684};
+      var parameters = new object[] {Utils.InvalidId, accountName, Utils.InvalidId};
       return Utils.LoadObjects("HELM.CGlobalDNSRecord", "SearchEx", parameters,
                     rs => new CGlobalDNSRecord {
                         Id = (int) Utils.GetNonNullRsField(rs, "GlobalDNSRecordId"),

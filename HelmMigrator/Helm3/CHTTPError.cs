@@ -10,7 +10,7 @@ namespace Helm3 {
     public static IList<CHTTPError> SearchByDomain(int domainId) {
       // Here the domain id comes first and the second filter is left unset, which is the reverse
       // of the other domain searches.
-      var parameters = new object[] { domainId, -777745684 };
+      var parameters = new object[] { domainId, Utils.InvalidId };
       return Utils.LoadObjects("HELM.CHTTPError", "SearchEx", parameters,
                     rs => new CHTTPError {
                     	DomainId = (int) Utils.GetNonNullRsField(rs, "DomainId"),

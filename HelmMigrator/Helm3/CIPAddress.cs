@@ -9,18 +9,18 @@ namespace Helm3 {
     public static CIPAddress Get(string ipAddress) {
       // Throws with the "not configured" message when no row matches and the "not unique" message
       // when several do.
-      return Utils.SingleElement(DoSearch(ipAddress, -777745684), string.Format("IP address {0} is not configured.", ipAddress),
+      return Utils.SingleElement(DoSearch(ipAddress, Utils.InvalidId), string.Format("IP address {0} is not configured.", ipAddress),
                             string.Format("IP address {0} is not unique.", ipAddress));
     }
 
     public static IList<CIPAddress> Search() {
-      return DoSearch("!$%NULL%$!", -777745684);
+      return DoSearch(Utils.NullString, Utils.InvalidId);
     }
 
     public static IList<CIPAddress> SearchByServer(int serverId) {
       // The address filter is left unset with "!$%NULL%$!", so every address on the server is
       // returned.
-      return DoSearch("!$%NULL%$!", serverId);
+      return DoSearch(Utils.NullString, serverId);
     }
 
     private static IList<CIPAddress> DoSearch(string ipAddress, int serverId) {

@@ -10,16 +10,16 @@ namespace Helm3 {
     public string Name { get; private set; }
 
     public static CPlan Get(int planId) {
-      return Utils.SingleElement(DoSearch(planId, "!$%NULL%$!", -777745684), string.Format("Plan with Id {0} not found", planId),
+      return Utils.SingleElement(DoSearch(planId, Utils.NullString, Utils.InvalidId), string.Format("Plan with Id {0} not found", planId),
                                  string.Format("Multiple plans with Id {0} found", planId));
     }
 
     public static IList<CPlan> SearchResellerPlans() {
-      return DoSearch(-777745684, "!$%NULL%$!", 1);
+      return DoSearch(Utils.InvalidId, Utils.NullString, 1);
     }
 
     public static IList<CPlan> SearchHostingPlans(string accountName) {
-      return DoSearch(-777745684, accountName, 0);
+      return DoSearch(Utils.InvalidId, accountName, 0);
     }
 
     /// <summary>

@@ -9,7 +9,7 @@ namespace Helm3 {
 
     public static IList<CPurchasedFeature> SearchByPackage(int packageId) {
       // Only the package filter is set, and the other two positions are passed as -777745684.
-      var parameters = new object[] {-777745684, packageId, -777745684};
+      var parameters = new object[] {Utils.InvalidId, packageId, Utils.InvalidId};
       return Utils.LoadObjects("HELM.CExtraFeature", "SearchPurchasedFeaturesEx", parameters,
                           rs => new CPurchasedFeature {
                           	Quantity = (int) Utils.GetNonNullRsField(rs, "Quantity"),

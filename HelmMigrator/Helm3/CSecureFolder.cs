@@ -13,7 +13,7 @@ namespace Helm3 {
     }
 
     public static IList<string> SearchGroups(int domainId) {
-      return Distinct(SearchGroupsByFolder(domainId, "!$%NULL%$!"));
+      return Distinct(SearchGroupsByFolder(domainId, Utils.NullString));
     }
 
     /// <summary>
@@ -25,14 +25,14 @@ namespace Helm3 {
     }
 
     public static IList<string> SearchUsersByGroup(int domainId, string groupName) {
-      return SearchUsers(domainId, groupName, "!$%NULL%$!");
+      return SearchUsers(domainId, groupName, Utils.NullString);
     }
 
     /// <summary>
     /// Users given access to the folder directly, not through a group.
     /// </summary>
     public static IList<string> SearchUsersByFolder(int domainId, string folderPath) {
-      return SearchUsers(domainId, "!$%NULL%$!", folderPath);
+      return SearchUsers(domainId, Utils.NullString, folderPath);
     }
 
     /// <summary>

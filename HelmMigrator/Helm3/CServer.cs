@@ -13,7 +13,7 @@ namespace Helm3 {
     }
 
     public static IList<CServer> Search() {
-      return DoSearch(-777745684);
+      return DoSearch(Utils.InvalidId);
     }
 
     private static IList<CServer> DoSearch(int serverId) {

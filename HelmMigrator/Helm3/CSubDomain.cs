@@ -7,7 +7,7 @@ namespace Helm3 {
     /// Arguments by position: sub-domain id, domain id.
     /// </summary>
     public static IList<CSubDomain> SearchByDomain(int domainId) {
-      return Utils.LoadObjects("HELM.CSubDomain", "SearchEx", new object[] {-777745684, domainId}, rs => new CSubDomain {
+      return Utils.LoadObjects("HELM.CSubDomain", "SearchEx", new object[] {Utils.InvalidId, domainId}, rs => new CSubDomain {
         Name = (string) Utils.GetNonNullRsField(rs, "SubDomainName")
       });
     }

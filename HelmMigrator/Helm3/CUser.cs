@@ -27,15 +27,15 @@ namespace Helm3 {
     public bool IsDemo { get; private set; }
 
     public static IList<CUser> Search() {
-      return DoSearch("!$%NULL%$!", -777745684, "!$%NULL%$!");
+      return DoSearch(Utils.NullString, Utils.InvalidId, Utils.NullString);
     }
 
     public static IList<CUser> SearchByType(AccountType type) {
-      return DoSearch("!$%NULL%$!", (int) type, "!$%NULL%$!");
+      return DoSearch(Utils.NullString, (int) type, Utils.NullString);
     }
 
     public static IList<CUser> SearchCustomersByReseller(string resellerAccountName) {
-      return DoSearch("!$%NULL%$!", (int) AccountType.Customer, resellerAccountName);
+      return DoSearch(Utils.NullString, (int) AccountType.Customer, resellerAccountName);
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ namespace Helm3 {
     }
 
     public static CUser GetByName(string accountName, AccountType type) {
-      return Utils.SingleElement(DoSearch(accountName, (int) type, "!$%NULL%$!"), string.Format("Account {0} ({1}) not found.", accountName, type),
+      return Utils.SingleElement(DoSearch(accountName, (int) type, Utils.NullString), string.Format("Account {0} ({1}) not found.", accountName, type),
                                  string.Format("Account {0} ({1}) is not unique.", accountName, type));
     }
 

@@ -14,7 +14,7 @@ namespace Helm3 {
     /// Arguments by position: virtual directory id, domain id.
     /// </summary>
     public static IList<CVirtualDirectory> SearchByDomain(int domainId) {
-      return Utils.LoadObjects("HELM.CVirtualDirectory", "SearchEx", new object[] {-777745684, domainId}, rs => new CVirtualDirectory {
+      return Utils.LoadObjects("HELM.CVirtualDirectory", "SearchEx", new object[] {Utils.InvalidId, domainId}, rs => new CVirtualDirectory {
         Name = (string) Utils.GetNonNullRsField(rs, "VirtualDirName"),
         Path = (string) Utils.GetNonNullRsField(rs, "VirtualDirPath"),
         PhysicalFolder = (string) Utils.GetRsField(rs, "PhysicalFolder"),

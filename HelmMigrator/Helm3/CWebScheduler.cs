@@ -18,7 +18,7 @@ namespace Helm3 {
     /// Arguments by position: task id, domain id.
     /// </summary>
     public static IList<CWebScheduler> SearchByDomain(int domainId) {
-      return Utils.LoadObjects("HELM.CWebScheduler", "SearchEx", new object[] {-777745684, domainId}, rs => new CWebScheduler {
+      return Utils.LoadObjects("HELM.CWebScheduler", "SearchEx", new object[] {Utils.InvalidId, domainId}, rs => new CWebScheduler {
         Id = (int) Utils.GetNonNullRsField(rs, "WebSchedulerId"),
         TaskName = (string) Utils.GetRsField(rs, "TaskName"),
         TaskURLtoExecute = (string) Utils.GetNonNullRsField(rs, "TaskURLtoExecute"),
