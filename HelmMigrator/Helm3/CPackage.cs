@@ -14,7 +14,7 @@ namespace Helm3
         /// The delegate is shared by every search; each column read with GetNonNullRsField must be
         /// non-null on every package row.
         /// </summary>
-        private static Utils.Func<CPackage, Recordset> GetCommand = 
+        private static Utils.Func<CPackage, Recordset> ReadRow = 
             delegate(Recordset rs) {
                 return new CPackage {
                     Id = (Int32)Utils.GetNonNullRsField(rs, "PackageId"),
@@ -166,7 +166,7 @@ namespace Helm3
                 resourceType == ServiceType.Statistics ? resourceId : Utils.InvalidId, 
                 resourceType == ServiceType.Database ? resourceId : Utils.InvalidId };
 
-            return Utils.LoadObjects("HELM.CPackage", "SearchEx", args, GetCommand);
+            return Utils.LoadObjects("HELM.CPackage", "SearchEx", args, ReadRow);
         }
 
         protected override LimitLevel LimitLevel

@@ -347,14 +347,14 @@ namespace Helm3
             // Eight positional arguments for SearchEx; the slots that are used hold serviceSetId,
             // serverId, typeId and domainId, and the others stay InvalidId or NullString.
             Object[] args = new Object[] { Utils.InvalidId, serviceSetId, Utils.InvalidId, serverId, Utils.NullString, typeId, domainId, Utils.InvalidId };
-            return Utils.LoadObjects<T>("HELM.CService", "SearchEx", args, GetCommand<T>);
+            return Utils.LoadObjects<T>("HELM.CService", "SearchEx", args, ReadRow<T>);
         }
 
         /// <summary>
         /// Fields read with GetNonNullRsField must be present on every row; the name fields may be
         /// null.
         /// </summary>
-        private static T GetCommand<T>(Recordset rs) where T : CService, new()
+        private static T ReadRow<T>(Recordset rs) where T : CService, new()
         {
             T ret = new T();
             ret.Id = (Int32)Utils.GetNonNullRsField(rs, "ServiceId");
