@@ -127,8 +127,7 @@ namespace Helm3
 					isValid = false;
 					break;
 				}
-				bool b = DotnetStringHelper.IsGeneralDomainCharValid(zone[a_cnt]); 
-				isValid = b;
+				isValid = DotnetStringHelper.IsGeneralDomainCharValid(zone[a_cnt]);
 				if (zone[a_cnt] == '.')
 				{
 					dotCount++;
