@@ -16,8 +16,7 @@ namespace Helm3 {
     public static IList<CDNSRecord> SearchByDomain(int domainId) {
       var parameters = new object[] {Utils.InvalidId, domainId};
       return Utils.LoadObjects("HELM.CDNS", "SearchEx", parameters,
-        rs => {
-          var record = new CDNSRecord {
+        rs => new CDNSRecord {
             Id = (int) Utils.GetNonNullRsField(rs, "DNSRecordId"),
             DomainId = (int) Utils.GetNonNullRsField(rs, "DomainId"),
             Type = (DNSRecordType) Utils.GetNonNullRsField(rs, "RecordType"),
@@ -25,8 +24,6 @@ namespace Helm3 {
             Data = (string)Utils.GetNonNullRsField(rs, "RecordData"),
             Preference = ((int)Utils.GetNonNullRsField(rs, "RecordPreference")).ToString(),
             LastModified = (DateTime?)Utils.GetRsField(rs, "LastModified")
-          };
-          return record;
         });
     }
   }
