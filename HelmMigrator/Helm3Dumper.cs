@@ -82,8 +82,7 @@ namespace HelmMigrator
 		public static Compatibility.Report DumpReport()
 		{
 			Helm3Dumper dumper = new Helm3Dumper(null, null);
-			FileNameStructureCreator fnc = new FileNameStructureCreator("", "");
-			return dumper.Dump(fnc).Report;
+			return dumper.Dump(new FileNameStructureCreator("", "")).Report;
 		}
 
 		#region Private methods
@@ -123,8 +122,7 @@ namespace HelmMigrator
 		{
 			m_dump.admin = new psadumpschema.Admin("", "");
 
-			FileNameStructureCreator fnc = new FileNameStructureCreator("", "");
-			Save(fnc);
+			Save(new FileNameStructureCreator("", ""));
 		}
 
 		private void Save(FileNameStructureCreator fsCreator)
@@ -134,9 +132,8 @@ namespace HelmMigrator
 			IDumpSerializer serializer;
 			DumpParams dump_params = new DumpParams();
 			dump_params.m_sessionPath = m_dumpDesc.m_RemoteNativeDumpDirectory;
-			HelmDumpEnv hde = new HelmDumpEnv(dump_params);
 
-			serializer = new MigrationDumpSerializer(hde, m_dump, dump_params,
+			serializer = new MigrationDumpSerializer(new HelmDumpEnv(dump_params), m_dump, dump_params,
 			     fsCreator);		
 
 			serializer.Serialize();
