@@ -33,7 +33,7 @@ namespace Helm3
         /// in MB into 52428800 bytes. A null property name means no quota can be read for that
         /// server, and the result is always -1.
         /// </summary>
-        private static readonly Dictionary<Interface, MailPropertiesProvider> PropertiesProvider = new Dictionary<Interface, MailPropertiesProvider>
+        private static readonly Dictionary<Interface, MailPropertiesProvider> PropertiesProviders = new Dictionary<Interface, MailPropertiesProvider>
         {
             { Interface.MailEnable, new MailPropertiesProvider("MaxMailboxSizeInKB", 1024) },
             { Interface.SmarterMail2, new MailPropertiesProvider("MaxMailboxSizeInMB", 1048576) },
@@ -52,9 +52,9 @@ namespace Helm3
             {
                 if (_provider == null) 
                 {
-                    if (PropertiesProvider.ContainsKey(Interface))
+                    if (PropertiesProviders.ContainsKey(Interface))
                     {
-                        _provider = PropertiesProvider[Interface];
+                        _provider = PropertiesProviders[Interface];
                     }
                     else
                     {
