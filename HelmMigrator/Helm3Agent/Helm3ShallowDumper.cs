@@ -324,8 +324,8 @@ namespace Helm3Agent
                     // Add-ons unknown to the reseller context are skipped silently. Known ones
                     // mapped to Const.EmptyGuid are also left out, so only add-ons with a real
                     // guid become extra plan elements.
-                    bool foundReseller = context.AddonGuids.TryGet(addon.Id, out addonGuid);
-                    if (foundReseller)
+                    bool foundAddon = context.AddonGuids.TryGet(addon.Id, out addonGuid);
+                    if (foundAddon)
                     {
                         if (addonGuid != Helm3Dumpers.Const.EmptyGuid)
                         {
